@@ -11,6 +11,8 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
+using static EvteZo.MainForm;
+
 namespace EvteZo {
     internal sealed partial class UninstallerForm : Form
     {

@@ -18,7 +18,7 @@ namespace EvteZo
         /// Prefers the informational version, trimmed, so prerelease or metadata text appears as
         /// written. Falls back to the assembly version when the attribute is absent or blank.
         /// </summary>
-        private static string GetCurrentVersionText()
+        internal static string GetCurrentVersionText()
         {
             Assembly assembly = Assembly.GetExecutingAssembly();
             object[] attributes = assembly.GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), false);

@@ -500,7 +500,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
       return string.Join(",", quoted.ToArray());
    }
 
-   private static string EscapePowerShellSingleQuoted(string value)
+   internal static string EscapePowerShellSingleQuoted(string value)
    {
       // Inside single quotes PowerShell treats a doubled quote as a literal quote. A null becomes
       // an empty literal.

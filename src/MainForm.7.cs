@@ -314,7 +314,7 @@ namespace EvteZo
             return RegistryKey.OpenBaseKey(hive, RegistryView.Default);
         }
 
-        private static string RegistryHivePrefix(RegistryHive hive)
+        internal static string RegistryHivePrefix(RegistryHive hive)
         {
             if (hive == RegistryHive.LocalMachine)
             {
@@ -451,7 +451,7 @@ namespace EvteZo
             }
         }
 
-        private static string JoinArguments(string[] arguments)
+        internal static string JoinArguments(string[] arguments)
         {
             if (arguments == null || arguments.Length == 0)
             {
@@ -467,7 +467,7 @@ namespace EvteZo
             return string.Join(" ", parts.ToArray());
         }
 
-        private static string QuoteArgument(string argument)
+        internal static string QuoteArgument(string argument)
         {
             if (argument == null)
             {

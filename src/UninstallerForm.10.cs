@@ -16,6 +16,7 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using Microsoft.Win32;
+using static EvteZo.MainForm;
 
 namespace EvteZo
 {

@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Linq;
 using System.Drawing;
+using static EvteZo.MainForm;
 
 namespace EvteZo {
     sealed partial class UninstallerForm : Form {

@@ -10,6 +10,7 @@ using System.Security.Principal;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Microsoft.Win32;
+using static EvteZo.MainForm;
 
 namespace EvteZo
 {

@@ -38,6 +38,8 @@ namespace EvteZo
             knownNames["windowsnotepad"] = "Notepad";
             knownNames["microsoft.paint"] = "Paint";
             knownNames["mspaint"] = "Paint";
+            knownNames["microsoftwindows.client.webexperience"] = "Windows Web Experience Pack";
+            knownNames["microsoft.vclibs.140.00.uwpdesktop"] = "Microsoft Visual C++ UWP Desktop Runtime";
             knownNames["microsoft.mspaint"] = "Paint";
             knownNames["microsoft.windows.photos"] = "Photos";
             knownNames["windows.photos"] = "Photos";
