@@ -1,0 +1,220 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Windows.Forms;
+using EvteZo;
+using Microsoft.Win32;
+using Xunit;
+
+namespace EvteZo.Tests
+{
+    [Collection("Forms")]
+    public class UninstallQueueTests
+    {
+        private const string UninstallRoot = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+
+        private static object Call(object target, string name, params object[] args)
+        {
+            Type type = target as Type ?? target.GetType();
+            MethodInfo method = type.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
+                .Single(m => m.Name == name && m.GetParameters().Length == args.Length);
+            try
+            {
+                return method.Invoke(target is Type ? null : target, args);
+            }
+            catch (TargetInvocationException ex)
+            {
+                ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+                throw;
+            }
+        }
+
+        private static T Field<T>(object target, string name)
+        {
+            return (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+        }
+
+        /// <summary>The stand-ins' call log (see stubs/README.md); an empty list before anything ran.</summary>
+        private static List<string> StubCalls()
+        {
+            string log = Environment.GetEnvironmentVariable("EVTEZO_STUB_LOG");
+            Assert.False(string.IsNullOrEmpty(log), "EVTEZO_STUB_LOG is not set; run through tests/run.sh.");
+            return File.Exists(log) ? File.ReadAllLines(log).ToList() : new List<string>();
+        }
+
+        private static void PumpUntil(Func<bool> done)
+        {
+            DateTime limit = DateTime.Now.AddMinutes(2);
+            while (!done())
+            {
+                Assert.True(DateTime.Now < limit, "Timed out waiting for the form.");
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        /// <summary>Registry uninstall entries as the scan builds them from one uninstall root.</summary>
+        private static List<InstalledApplication> ScanUninstallRoot(RegistryHive hive)
+        {
+            List<InstalledApplication> apps = new List<InstalledApplication>();
+            Call(typeof(UninstallerForm), "AddRegistryApplications", apps, new HashSet<string>(StringComparer.OrdinalIgnoreCase), hive, RegistryView.Registry64, UninstallRoot, "Test");
+            return apps;
+        }
+
+        [Fact]
+        public void QueueRunsEachEntryThroughTheStandInsReportsAndRetriesFailures()
+        {
+            string logDirectory = MainForm.GetUninstallerLogDirectoryForDiagnostics();
+            HashSet<string> oldReports = new HashSet<string>(Directory.Exists(logDirectory) ? Directory.GetFiles(logDirectory) : new string[0]);
+            int callsBefore = StubCalls().Count;
+            InstalledApplication tool = new InstalledApplication { Id = "QueueTest|tool", DisplayName = "Queue Test Tool", Publisher = "Queue Labs", Type = "Desktop", Source = "Test", UninstallString = "\"C:\\Program Files\\Queue Test Tool\\unins000.exe\"" };
+            InstalledApplication headset = new InstalledApplication { Id = "QueueTest|headset", DisplayName = "Queue Test Headset App", Publisher = "Queue Labs", Type = "Oculus", Source = "Test", IsOculusApp = true, OculusAppId = "queue-test" };
+            List<string> newReports = new List<string>();
+            try
+            {
+                using (MainForm main = new MainForm())
+                using (UninstallerForm uninstaller = new UninstallerForm(main))
+                {
+                    IntPtr handle = uninstaller.Handle;
+                    List<InstalledApplication> installed = Field<List<InstalledApplication>>(uninstaller, "installedApps");
+                    installed.AddRange(new[] { tool, headset });
+                    Call(uninstaller, "ApplyFilters");
+                    List<UninstallQueueEntry> entries = (List<UninstallQueueEntry>)Call(uninstaller, "BuildUninstallQueueEntries", new List<InstalledApplication> { tool, headset }, false);
+                    using (UninstallQueueForm queue = new UninstallQueueForm(uninstaller, entries, false, true, false, true, "echo pre {name}", "echo post {name}"))
+                    {
+                        queue.Show();
+                        TestSupport.FindButton(queue, "Start Queue").PerformClick();
+                        PumpUntil(() => !Field<bool>(queue, "isRunning") && Field<string>(queue, "lastReportPath").Length > 0);
+
+                        UninstallQueueEntry toolEntry = entries.Single(e => e.App == tool);
+                        UninstallQueueEntry headsetEntry = entries.Single(e => e.App == headset);
+                        Assert.Equal("Launched", toolEntry.Status);
+                        Assert.Equal("Failed", headsetEntry.Status);
+                        Assert.False(string.IsNullOrEmpty(toolEntry.CloseRunningResult));
+                        ListView list = TestSupport.FindControls<ListView>(uninstaller).First();
+                        PumpUntil(() => list.Items.Cast<ListViewItem>().Any(i => i.Tag == tool && i.SubItems.Cast<ListViewItem.ListViewSubItem>().Any(s => s.Text == "Launched")));
+
+                        string report = Field<string>(queue, "lastReportPath");
+                        Assert.StartsWith(logDirectory, report);
+                        Assert.Contains("Failed: 1", File.ReadAllText(report));
+                        Assert.Contains("\"Launched\"", File.ReadAllText(Path.ChangeExtension(report, ".json")));
+
+                        TestSupport.FindButton(queue, "Retry Failed").PerformClick();
+                        PumpUntil(() => headsetEntry.Attempts == 2 && !Field<bool>(queue, "isRunning"));
+                        Assert.Equal(1, toolEntry.Attempts);
+                        Assert.Equal("Failed", headsetEntry.Status);
+                    }
+                }
+
+                List<string> calls = StubCalls().Skip(callsBefore).ToList();
+                Assert.Contains(calls, c => c.StartsWith("Checkpoint-Computer\t"));
+                Assert.Contains(calls, c => c.StartsWith("cmd.exe\t") && c.Contains("unins000.exe"));
+                // Mono splits the command line POSIX-style, so the stand-in records "{name}" as
+                // separate words.
+                Assert.Contains(calls, c => c.StartsWith("cmd.exe\t") && c.Contains("echo pre Queue\tTest\tTool"));
+                Assert.Contains(calls, c => c.StartsWith("cmd.exe\t") && c.Contains("echo post Queue\tTest\tTool"));
+                Assert.DoesNotContain(calls, c => c.Contains("echo post") && c.Contains("Headset"));
+            }
+            finally
+            {
+                if (Directory.Exists(logDirectory))
+                {
+                    foreach (string file in Directory.GetFiles(logDirectory).Where(f => !oldReports.Contains(f)))
+                    {
+                        File.Delete(file);
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void RemoveEntryBacksUpTheUninstallKeyAndRestoreRegBringsItBack()
+        {
+            string subKey = UninstallRoot + @"\EvteZoEntryTest";
+            string backup = null;
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(subKey))
+            {
+                key.SetValue("DisplayName", "Entry Test Tool");
+                key.SetValue("UninstallString", "\"C:\\Entry Test\\uninstall.exe\"");
+                key.SetValue("EstimatedSize", 2048, RegistryValueKind.DWord);
+                using (RegistryKey child = key.CreateSubKey("Extra"))
+                {
+                    child.SetValue("Note", "kept");
+                }
+            }
+
+            try
+            {
+                InstalledApplication app = ScanUninstallRoot(RegistryHive.CurrentUser).Single(a => a.DisplayName == "Entry Test Tool");
+                backup = (string)Call(typeof(UninstallerForm), "RemoveUninstallEntry", app, MainForm.GetProgramDataToolPath("UninstallerBackups"));
+                Assert.True(File.Exists(backup));
+                Assert.DoesNotContain(ScanUninstallRoot(RegistryHive.CurrentUser), a => a.DisplayName == "Entry Test Tool");
+
+                Call(typeof(UninstallerForm), "ImportUninstallEntryBackup", backup);
+                InstalledApplication restored = ScanUninstallRoot(RegistryHive.CurrentUser).Single(a => a.DisplayName == "Entry Test Tool");
+                Assert.Equal(app.UninstallString, restored.UninstallString);
+                using (RegistryKey child = Registry.CurrentUser.OpenSubKey(subKey + @"\Extra"))
+                {
+                    Assert.Equal("kept", child.GetValue("Note"));
+                }
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(subKey, false);
+                if (backup != null) File.Delete(backup);
+            }
+        }
+
+        [Theory]
+        [InlineData("Uninstall root itself", false)]
+        [InlineData("Run value", true)]
+        public void EntryBackupRefusesEverythingButUninstallKeys(string kind, bool runValue)
+        {
+            InstalledApplication app = new InstalledApplication { DisplayName = kind, RegistryHive = RegistryHive.CurrentUser, IsStartupEntry = runValue, RegistrySubKey = runValue ? @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run" : UninstallRoot };
+            Assert.Throws<InvalidOperationException>(() => Call(typeof(UninstallerForm), "BackupUninstallEntry", app, Path.GetTempPath()));
+        }
+
+        [Fact]
+        public void ImportOfABrokenBackupFails()
+        {
+            string file = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllText(file, "not a registry file");
+                Assert.Throws<InvalidOperationException>(() => Call(typeof(UninstallerForm), "ImportUninstallEntryBackup", file));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Theory]
+        [InlineData(@"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\App", @"Computer\HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\App")]
+        [InlineData(@"HKCU\Software\Microsoft\Windows\CurrentVersion\Run\", @"Computer\HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Run")]
+        [InlineData(@"HKEY_CLASSES_ROOT\.txt", @"Computer\HKEY_CLASSES_ROOT\.txt")]
+        [InlineData("Task Scheduler: \\Vendor\\Task", "Task Scheduler: \\Vendor\\Task")]
+        public void RegeditLastKeyUsesTheLongHiveName(string path, string expected)
+        {
+            using (MainForm main = new MainForm())
+            using (UninstallerForm uninstaller = new UninstallerForm(main))
+            {
+                Assert.Equal(expected, Call(uninstaller, "RegistryPathForRegedit", path));
+            }
+        }
+
+        [Theory]
+        [InlineData("CN=Vendor Widget Inc, O=Vendor Widget Inc, L=Town, C=US", "Vendor Widget Inc")]
+        [InlineData("CN=\"Vendor, Inc.\", O=Other", "Vendor, Inc.")]
+        [InlineData("O=Only Org, C=DE", "Only Org")]
+        [InlineData("  plain\tsigner ", "plain signer")]
+        public void SignerIsTheCertificateCommonName(string subject, string expected)
+        {
+            Assert.Equal(expected, Call(typeof(UninstallerForm), "CleanCertificateSubject", subject));
+        }
+    }
+}
