@@ -169,6 +169,115 @@ namespace EvteZo.Tests
             }
         }
 
+        [Fact]
+        public void DisableStartupBacksUpARunValueAndAStartupFileAndRestoreStartupPutsThemBack()
+        {
+            const string runKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+            const string command = "\"%ProgramFiles%\\Startup Test\\tray.exe\" /background";
+            string folder = Path.Combine(Path.GetTempPath(), "evtezo-startup-" + Guid.NewGuid().ToString("N"));
+            string backups = folder + "-backups";
+            string startupFile = Path.Combine(folder, "Startup Test.cmd");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(startupFile, "@echo startup");
+            using (RegistryKey run = Registry.CurrentUser.CreateSubKey(runKey))
+            {
+                run.SetValue("EvteZoStartupTest", command, RegistryValueKind.ExpandString);
+            }
+
+            try
+            {
+                List<InstalledApplication> apps = new List<InstalledApplication>();
+                HashSet<string> ids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                Call(typeof(UninstallerForm), "AddStartupRegistryEntries", apps, ids, RegistryHive.CurrentUser, RegistryView.Registry64, runKey, "Startup HKCU");
+                Call(typeof(UninstallerForm), "AddStartupFolderEntries", apps, ids, folder, "Startup folder");
+                List<string> metadata = apps.Where(a => a.DisplayName == "EvteZoStartupTest" || a.DisplayName == "Startup Test")
+                    .Select(a => (string)Call(typeof(UninstallerForm), "BackupAndDisableStartupEntry", a, backups)).ToList();
+                Assert.Equal(2, metadata.Count);
+                Assert.False(File.Exists(startupFile));
+                using (RegistryKey run = Registry.CurrentUser.OpenSubKey(runKey))
+                {
+                    Assert.Null(run.GetValue("EvteZoStartupTest"));
+                }
+
+                metadata.ForEach(file => Call(typeof(UninstallerForm), "RestoreStartupBackupFile", file));
+                Assert.Equal("@echo startup", File.ReadAllText(startupFile));
+                using (RegistryKey run = Registry.CurrentUser.OpenSubKey(runKey))
+                {
+                    Assert.Equal(command, run.GetValue("EvteZoStartupTest", null, RegistryValueOptions.DoNotExpandEnvironmentNames));
+                    Assert.Equal(RegistryValueKind.ExpandString, run.GetValueKind("EvteZoStartupTest"));
+                }
+            }
+            finally
+            {
+                using (RegistryKey run = Registry.CurrentUser.CreateSubKey(runKey))
+                {
+                    run.DeleteValue("EvteZoStartupTest", false);
+                }
+                Directory.Delete(folder, true);
+                if (Directory.Exists(backups)) Directory.Delete(backups, true);
+            }
+        }
+
+        [Fact]
+        public void SavedListLoadsBackTheSameEntriesAndTextRulesMatchByField()
+        {
+            InstalledApplication kept = new InstalledApplication { Id = "ListTest|kept", DisplayName = "List Kept Tool", Publisher = "List Labs", Type = "Desktop" };
+            InstalledApplication other = new InstalledApplication { Id = "ListTest|other", DisplayName = "Other Tool", Publisher = "Elsewhere", Type = "Desktop" };
+            string xml = Path.GetTempFileName();
+            string text = Path.GetTempFileName();
+            try
+            {
+                Call(typeof(UninstallerForm), "SaveSelectedUninstallListXml", xml, new List<InstalledApplication> { kept });
+                HashSet<string> ids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                HashSet<string> names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                List<UninstallListRule> rules = new List<UninstallListRule>();
+                Call(typeof(UninstallerForm), "LoadXmlUninstallList", xml, ids, names, rules);
+                Assert.True((bool)Call(typeof(UninstallerForm), "MatchesUninstallListRules", kept, rules));
+                Assert.False((bool)Call(typeof(UninstallerForm), "MatchesUninstallListRules", other, rules));
+
+                File.WriteAllLines(text, new[] { "# EvteZo uninstall list", "rule:publisher contains list labs" });
+                rules.Clear();
+                Call(typeof(UninstallerForm), "LoadTextUninstallList", text, ids, names, rules);
+                Assert.True((bool)Call(typeof(UninstallerForm), "MatchesUninstallListRules", kept, rules));
+                Assert.False((bool)Call(typeof(UninstallerForm), "MatchesUninstallListRules", other, rules));
+            }
+            finally
+            {
+                File.Delete(xml);
+                File.Delete(text);
+            }
+        }
+
+        [Fact]
+        public void HeadlessExecuteIsRefusedWithoutConfirmAndOtherwiseWritesThePlanThenRunsIt()
+        {
+            string subKey = UninstallRoot + @"\EvteZoHeadlessTest";
+            string plan = Path.Combine(Path.GetTempPath(), "evtezo-plan-" + Guid.NewGuid().ToString("N") + ".csv");
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(subKey))
+            {
+                key.SetValue("DisplayName", "Headless Test Tool");
+                key.SetValue("Publisher", "Headless Labs");
+                key.SetValue("UninstallString", "HeadlessUninstall.exe /remove");
+            }
+
+            try
+            {
+                string[] args = { "--uninstaller-cli", "--execute", "--query", "Headless Test Tool", "--out", plan };
+                int callsBefore = StubCalls().Count;
+                Assert.Equal(2, UninstallerForm.RunAutomationCommand(args));
+                Assert.False(File.Exists(plan));
+
+                Assert.Equal(0, UninstallerForm.RunAutomationCommand(args.Concat(new[] { "--confirm-uninstall" }).ToArray()));
+                Assert.Contains("Headless Test Tool", File.ReadAllText(plan));
+                Assert.Contains(StubCalls().Skip(callsBefore), c => c == "cmd.exe\t/d\t/s\t/c\tHeadlessUninstall.exe\t/remove");
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(subKey, false);
+                File.Delete(plan);
+            }
+        }
+
         [Theory]
         [InlineData("Uninstall root itself", false)]
         [InlineData("Run value", true)]
