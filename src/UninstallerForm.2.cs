@@ -13,11 +13,11 @@ namespace EvteZo
             root.Dock = DockStyle.Fill;
             root.RowCount = 4;
             root.ColumnCount = 1;
-            // Row heights are 68 for the header, 184 for both toolbars, the remainder for the
-            // list, and 32 for the status bar. The 184 has to hold the inner toolbar rows, 76 + 94
-            // = 170, plus the 8 + 4 vertical padding, which comes to 182.
+            // Row heights are 68 for the header, 220 for both toolbars, the remainder for the
+            // list, and 32 for the status bar. The 220 has to hold the inner toolbar rows, 112 +
+            // 94 = 206, plus the 8 + 4 vertical padding, which comes to 218.
             root.RowStyles.Add(new RowStyle(SizeType.Absolute, 68));
-            root.RowStyles.Add(new RowStyle(SizeType.Absolute, 184));
+            root.RowStyles.Add(new RowStyle(SizeType.Absolute, 220));
             root.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             root.RowStyles.Add(new RowStyle(SizeType.Absolute, 32));
             Controls.Add(root);
@@ -48,16 +48,17 @@ namespace EvteZo
             actions.RowCount = 2;
             actions.Padding = new Padding(12, 8, 12, 4);
             // If buttons or filters are added and wrap onto another line, these row heights and
-            // the outer 184 row need to grow together, otherwise the wrapped line is clipped.
-            actions.RowStyles.Add(new RowStyle(SizeType.Absolute, 76));
+            // the outer 220 row need to grow together, otherwise the wrapped line is clipped. The
+            // buttons take three lines of 36 px at every width the form allows.
+            actions.RowStyles.Add(new RowStyle(SizeType.Absolute, 112));
             actions.RowStyles.Add(new RowStyle(SizeType.Absolute, 94));
             root.Controls.Add(actions, 0, 1);
 
             uninstallerButtonFlow = new FlowLayoutPanel();
             uninstallerButtonFlow.Dock = DockStyle.Fill;
             uninstallerButtonFlow.FlowDirection = FlowDirection.LeftToRight;
-            // Wrapping lets the long button row break into several lines inside the fixed 76-pixel
-            // row instead of running off the right edge.
+            // Wrapping lets the long button row break into several lines inside the fixed
+            // 112-pixel row instead of running off the right edge.
             uninstallerButtonFlow.WrapContents = true;
             actions.Controls.Add(uninstallerButtonFlow, 0, 0);
 

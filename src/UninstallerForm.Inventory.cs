@@ -164,12 +164,13 @@ namespace EvteZo
                 }
 
                 char escaped = value[++index];
+                int code;
                 if (escaped == 'n') builder.Append('\n');
                 else if (escaped == 'r') builder.Append('\r');
                 else if (escaped == 't') builder.Append('\t');
                 else if (escaped == 'b') builder.Append('\b');
                 else if (escaped == 'f') builder.Append('\f');
-                else if (escaped == 'u' && index + 4 < value.Length && int.TryParse(value.Substring(index + 1, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int code))
+                else if (escaped == 'u' && index + 4 < value.Length && int.TryParse(value.Substring(index + 1, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out code))
                 {
                     builder.Append((char)code);
                     index += 4;
@@ -260,8 +261,9 @@ namespace EvteZo
 
             for (int level = 0; level < levels.Count; level++)
             {
-                // Subfolders are only looked at when the top level had no usable executable.
-                if (level > 0 && best.Length > 0)
+                // Subfolders are only looked at when the top level had no usable executable;
+                // then all of them compete.
+                if (level == 1 && best.Length > 0)
                 {
                     break;
                 }
