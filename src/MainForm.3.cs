@@ -693,7 +693,7 @@ namespace EvteZo
             CopyRecentSupportFiles(manifest, bundleDir, "Registry Backup Manifests", GetProgramDataToolPath("Backups"), "backup-manifest.txt", 8, 524288);
             CopyRecentSupportFiles(manifest, bundleDir, "Uninstaller Logs", GetProgramDataToolPath("UninstallerLogs"), "uninstall-run-*.*", 10, 1048576);
             CopyRecentSupportFiles(manifest, bundleDir, "Uninstaller Registry Backups", GetProgramDataToolPath("UninstallerBackups"), "*.reg", 10, 2097152);
-            CopyRecentSupportFiles(manifest, bundleDir, "Startup Backups", GetProgramDataToolPath("StartupBackups"), "*.solbevia-startup.xml", 10, 524288);
+            CopyRecentSupportFiles(manifest, bundleDir, "Startup Backups", GetProgramDataToolPath("StartupBackups"), "*.solbevia-startup-backup.xml", 10, 524288);
             CopyRecentSupportFiles(manifest, bundleDir, "Leftover Backup Manifests", GetProgramDataToolPath("LeftoverBackups"), "*.reg", 10, 2097152);
             CopyRecentSupportFiles(manifest, bundleDir, "Leftover Quarantine Metadata", GetProgramDataToolPath("LeftoverQuarantine"), "quarantine.solbevia-leftover.xml", 10, 524288);
             CopyRecentSupportFiles(manifest, bundleDir, "Enforcer Logs", GetProgramDataToolPath("Enforcer\\Logs"), "enforcer-*.log", 8, 524288);
