@@ -269,7 +269,7 @@ namespace EvteZo.Tests
 
                 Assert.Equal(0, UninstallerForm.RunAutomationCommand(args.Concat(new[] { "--confirm-uninstall" }).ToArray()));
                 Assert.Contains("Headless Test Tool", File.ReadAllText(plan));
-                Assert.Contains(StubCalls().Skip(callsBefore), c => c == "cmd.exe\t/d\t/s\t/c\tHeadlessUninstall.exe\t/remove");
+                Assert.Contains(StubCalls().Skip(callsBefore), c => c == "cmd.exe\t/d\t/s\t/c\tHeadlessUninstall.exe /remove");
             }
             finally
             {
