@@ -69,11 +69,10 @@ namespace EvteZo.Tests
         public void QueueRunsEachEntryThroughTheStandInsReportsAndRetriesFailures()
         {
             string logDirectory = MainForm.GetUninstallerLogDirectoryForDiagnostics();
-            HashSet<string> oldReports = new HashSet<string>(Directory.Exists(logDirectory) ? Directory.GetFiles(logDirectory) : new string[0]);
             int callsBefore = StubCalls().Count;
             InstalledApplication tool = new InstalledApplication { Id = "QueueTest|tool", DisplayName = "Queue Test Tool", Publisher = "Queue Labs", Type = "Desktop", Source = "Test", UninstallString = "\"C:\\Program Files\\Queue Test Tool\\unins000.exe\"" };
             InstalledApplication headset = new InstalledApplication { Id = "QueueTest|headset", DisplayName = "Queue Test Headset App", Publisher = "Queue Labs", Type = "Oculus", Source = "Test", IsOculusApp = true, OculusAppId = "queue-test" };
-            List<string> newReports = new List<string>();
+            List<string> reports = new List<string>();
             try
             {
                 using (MainForm main = new MainForm())
@@ -99,12 +98,14 @@ namespace EvteZo.Tests
                         PumpUntil(() => list.Items.Cast<ListViewItem>().Any(i => i.Tag == tool && i.SubItems.Cast<ListViewItem.ListViewSubItem>().Any(s => s.Text == "Launched")));
 
                         string report = Field<string>(queue, "lastReportPath");
+                        reports.Add(report);
                         Assert.StartsWith(logDirectory, report);
                         Assert.Contains("Failed: 1", File.ReadAllText(report));
                         Assert.Contains("\"Launched\"", File.ReadAllText(Path.ChangeExtension(report, ".json")));
 
                         TestSupport.FindButton(queue, "Retry Failed").PerformClick();
                         PumpUntil(() => headsetEntry.Attempts == 2 && !Field<bool>(queue, "isRunning"));
+                        reports.Add(Field<string>(queue, "lastReportPath"));
                         Assert.Equal(1, toolEntry.Attempts);
                         Assert.Equal("Failed", headsetEntry.Status);
                     }
@@ -121,12 +122,10 @@ namespace EvteZo.Tests
             }
             finally
             {
-                if (Directory.Exists(logDirectory))
+                foreach (string report in reports)
                 {
-                    foreach (string file in Directory.GetFiles(logDirectory).Where(f => !oldReports.Contains(f)))
-                    {
-                        File.Delete(file);
-                    }
+                    File.Delete(report);
+                    File.Delete(Path.ChangeExtension(report, ".json"));
                 }
             }
         }
