@@ -408,7 +408,7 @@ namespace EvteZo {
                 path = Environment.ExpandEnvironmentVariables(path);
                 // Only rooted paths survive. Relative or unparsable values fall through to an
                 // empty result, and the caller discards those.
-                if (Path.IsPathRooted(path)) return Path.GetFullPath(path);
+                if (IsRootedPath(path)) return GetFullPathOnHost(path);
             }
             catch { }
             return string.Empty;

@@ -903,7 +903,7 @@ namespace EvteZo
                 return false;
             }
 
-            if (!Path.IsPathRooted(executable))
+            if (!IsRootedPath(executable))
             {
                 return false;
             }

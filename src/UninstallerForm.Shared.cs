@@ -103,7 +103,7 @@ namespace EvteZo
 
             try
             {
-                text = Path.GetFullPath(text);
+                text = GetFullPathOnHost(text);
             }
             catch (Exception)
             {
@@ -112,6 +112,24 @@ namespace EvteZo
 
             string trimmed = text.TrimEnd('\\', '/');
             return trimmed.Length == 0 ? text : trimmed;
+        }
+
+        /// <summary>
+        /// Path.IsPathRooted that also knows Windows drive ("C:\...") and UNC paths where the
+        /// runtime's own path rules are not Windows' (Mono off Windows knows only "/").
+        /// </summary>
+        private static bool IsRootedPath(string path)
+        {
+            return !string.IsNullOrEmpty(path) && (Path.IsPathRooted(path) || Regex.IsMatch(path, @"^([A-Za-z]:[\\/]|\\\\)"));
+        }
+
+        /// <summary>
+        /// Path.GetFullPath, except that a Windows drive or UNC path the runtime does not see as
+        /// rooted is kept as it is instead of being put under the working folder.
+        /// </summary>
+        private static string GetFullPathOnHost(string path)
+        {
+            return IsRootedPath(path) && !Path.IsPathRooted(path) ? path : Path.GetFullPath(path);
         }
 
         /// <summary>
