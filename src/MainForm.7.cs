@@ -474,10 +474,12 @@ namespace EvteZo
                 return "\"\"";
             }
 
-            // Arguments that are non-empty and have no whitespace or quotes pass through
-            // unchanged; an empty string still gets quoted below so it is kept as an argument
-            // rather than dropped.
-            if (argument.Length > 0 && argument.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"' }) < 0)
+            // Arguments that are non-empty and have no whitespace, quotes or backslashes pass
+            // through unchanged; an empty string still gets quoted below so it is kept as an
+            // argument rather than dropped. Backslashes are quoted because Windows reads them
+            // literally inside quotes, while Mono off Windows splits an unquoted argument like a
+            // Unix shell, which drops them.
+            if (argument.Length > 0 && argument.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"', '\\' }) < 0)
             {
                 return argument;
             }

@@ -247,9 +247,7 @@ namespace EvteZo
             bool view32 = app.RegistryView == RegistryView.Registry32;
             string backupFile = Path.Combine(backupDirectory, timestamp + "-" + uniqueSuffix + "-" + safeName + (view32 ? "-32bit" : string.Empty) + ".reg");
             string keyPath = RegistryHivePrefix(app.RegistryHive) + "\\" + app.RegistrySubKey;
-            // The key and the file are always quoted, as written by hand for reg.exe, so each
-            // stays one argument whatever it contains.
-            CommandResult result = RunProcessCapture("reg.exe", "export \"" + keyPath + "\" \"" + backupFile + "\" /y " + (view32 ? "/reg:32" : "/reg:64"), ProbeCommandTimeoutMilliseconds);
+            CommandResult result = RunCommandCapture("reg.exe", new[] { "export", keyPath, backupFile, "/y", view32 ? "/reg:32" : "/reg:64" }, ProbeCommandTimeoutMilliseconds);
             if (result.ExitCode != 0 || !File.Exists(backupFile))
             {
                 throw new InvalidOperationException(FirstNonEmpty(result.Error, result.Output, "reg.exe export failed."));
@@ -282,7 +280,7 @@ namespace EvteZo
             }
 
             bool view32 = Path.GetFileNameWithoutExtension(backupFile).EndsWith("-32bit", StringComparison.OrdinalIgnoreCase);
-            CommandResult result = RunProcessCapture("reg.exe", "import \"" + backupFile + "\" " + (view32 ? "/reg:32" : "/reg:64"), ProbeCommandTimeoutMilliseconds);
+            CommandResult result = RunCommandCapture("reg.exe", new[] { "import", backupFile, view32 ? "/reg:32" : "/reg:64" }, ProbeCommandTimeoutMilliseconds);
             if (result.ExitCode != 0)
             {
                 throw new InvalidOperationException(FirstNonEmpty(result.Error, result.Output, "reg.exe import failed."));
