@@ -54,13 +54,14 @@ namespace EvteZo
             // not been written yet at this point, so it cannot be removed. Only names matching
             // 'enforcer-*.log' are touched.
             sb.AppendLine("Get-ChildItem -LiteralPath $LogRoot -Filter 'enforcer-*.log' -File -ErrorAction SilentlyContinue | Where-Object { $_.LastWriteTime -lt (Get-Date).AddDays(-30) } | Remove-Item -Force -ErrorAction SilentlyContinue");
-            // New-Item creates the key path so New-ItemProperty has a target, and -Force
+            // New-Item creates the key path only when Test-Path finds it missing (on an existing
+            // key it would recreate the key empty), so New-ItemProperty has a target, and -Force
             // overwrites an existing value of that name. Any failure is caught and logged as WARN,
             // so the script continues with the next step.
-            sb.AppendLine("function Set-Dword { param([string]$Path,[string]$Name,[int]$Value) try { New-Item -Path $Path -Force | Out-Null; New-ItemProperty -Path $Path -Name $Name -PropertyType DWord -Value $Value -Force | Out-Null; Write-SolbeviaLog ('Set ' + $Path + '\\' + $Name + '=' + $Value) } catch { Write-SolbeviaLog ('WARN set dword failed ' + $Path + '\\' + $Name + ': ' + $_.Exception.Message) } }");
+            sb.AppendLine("function Set-Dword { param([string]$Path,[string]$Name,[int]$Value) try { if(-not (Test-Path -LiteralPath $Path)){ New-Item -Path $Path -Force | Out-Null }; New-ItemProperty -Path $Path -Name $Name -PropertyType DWord -Value $Value -Force | Out-Null; Write-SolbeviaLog ('Set ' + $Path + '\\' + $Name + '=' + $Value) } catch { Write-SolbeviaLog ('WARN set dword failed ' + $Path + '\\' + $Name + ': ' + $_.Exception.Message) } }");
             // This is the same as Set-Dword but writes a REG_SZ value. Callers pass numbers such
             // as '0' as text where the setting is stored as a string.
-            sb.AppendLine("function Set-String { param([string]$Path,[string]$Name,[string]$Value) try { New-Item -Path $Path -Force | Out-Null; New-ItemProperty -Path $Path -Name $Name -PropertyType String -Value $Value -Force | Out-Null; Write-SolbeviaLog ('Set ' + $Path + '\\' + $Name + '=' + $Value) } catch { Write-SolbeviaLog ('WARN set string failed ' + $Path + '\\' + $Name + ': ' + $_.Exception.Message) } }");
+            sb.AppendLine("function Set-String { param([string]$Path,[string]$Name,[string]$Value) try { if(-not (Test-Path -LiteralPath $Path)){ New-Item -Path $Path -Force | Out-Null }; New-ItemProperty -Path $Path -Name $Name -PropertyType String -Value $Value -Force | Out-Null; Write-SolbeviaLog ('Set ' + $Path + '\\' + $Name + '=' + $Value) } catch { Write-SolbeviaLog ('WARN set string failed ' + $Path + '\\' + $Name + ': ' + $_.Exception.Message) } }");
             // Nothing happens when the key is missing. A missing value under an existing key is
             // ignored silently, but it is still logged as removed.
             sb.AppendLine("function Remove-Value { param([string]$Path,[string]$Name) try { if(Test-Path -LiteralPath $Path){ Remove-ItemProperty -LiteralPath $Path -Name $Name -ErrorAction SilentlyContinue; Write-SolbeviaLog ('Removed value ' + $Path + '\\' + $Name) } } catch { Write-SolbeviaLog ('WARN remove value failed ' + $Path + '\\' + $Name + ': ' + $_.Exception.Message) } }");
