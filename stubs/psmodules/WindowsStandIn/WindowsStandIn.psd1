@@ -10,7 +10,7 @@
         'New-ScheduledTaskTrigger', 'New-ScheduledTaskAction', 'New-ScheduledTaskPrincipal', 'New-ScheduledTaskSettingsSet',
         'Checkpoint-Computer', 'Get-WindowsOptionalFeature', 'Disable-WindowsOptionalFeature', 'Enable-WindowsOptionalFeature',
         'Get-HotFix', 'Delete-DeliveryOptimizationCache', 'Get-Service', 'Stop-Service', 'Set-Service',
-        'Get-AuthenticodeSignature')
+        'Get-AuthenticodeSignature', 'New-Object')
     CmdletsToExport   = @()
     VariablesToExport = @()
     AliasesToExport   = @()

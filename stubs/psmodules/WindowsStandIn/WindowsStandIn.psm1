@@ -172,3 +172,29 @@ function Get-AuthenticodeSignature {
         [Parameter(ValueFromRemainingArguments)]$Rest)
     process { Write-StandInCall $MyInvocation.MyCommand.Name $PSBoundParameters }
 }
+
+# COM: PowerShell 7 on Linux has no COM, so New-Object -ComObject fails there. This New-Object
+# hands every .NET type to the real cmdlet; for -ComObject WScript.Shell it records the call and
+# returns a stand-in shell whose CreateShortcut gives an empty shortcut (as for a new .lnk) and
+# whose Save() records the shortcut's fields and writes no file. Other COM classes are refused
+# as not registered.
+function New-Object {
+    [CmdletBinding(DefaultParameterSetName = 'Net')]
+    param([Parameter(ParameterSetName = 'Net', Mandatory, Position = 0)][string]$TypeName,
+        [Parameter(ParameterSetName = 'Net', Position = 1)][Alias('Args')][object[]]$ArgumentList,
+        [Parameter(ParameterSetName = 'Com', Mandatory)][string]$ComObject,
+        [System.Collections.IDictionary]$Property, [switch]$Strict)
+    if ($PSCmdlet.ParameterSetName -eq 'Net') { return Microsoft.PowerShell.Utility\New-Object @PSBoundParameters }
+    Write-StandInCall $MyInvocation.MyCommand.Name $PSBoundParameters
+    if ($ComObject -ne 'WScript.Shell') { throw "Retrieving the COM class factory for component '$ComObject' failed: the class is not registered." }
+    $shell = [pscustomobject]@{}
+    $shell | Add-Member -MemberType ScriptMethod -Name CreateShortcut -Value {
+        param([string]$Path)
+        $link = [pscustomobject]@{ FullName = $Path; TargetPath = ''; Arguments = ''; WorkingDirectory = ''; IconLocation = ''; Description = ''; WindowStyle = 1; Hotkey = '' }
+        $link | Add-Member -MemberType ScriptMethod -Name Save -Value {
+            Write-StandInCall 'WScript.Shell.Shortcut.Save' ([ordered]@{ FullName = $this.FullName; TargetPath = $this.TargetPath; Arguments = $this.Arguments; IconLocation = $this.IconLocation })
+        }
+        $link
+    }
+    $shell
+}
