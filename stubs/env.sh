@@ -12,6 +12,10 @@ case ":${PSModulePath:-}:" in
     *) PSModulePath="$_evtezo_stubs/psmodules${PSModulePath:+:$PSModulePath}" ;;
 esac
 MONO_IOMAP=all
+# The variables every Windows session has, which the code's scripts read ($env:SystemRoot...).
+SystemDrive=${SystemDrive:-C:}
+SystemRoot=${SystemRoot:-'C:\Windows'}
+windir=${windir:-$SystemRoot}
 EVTEZO_STUB_LOG=${EVTEZO_STUB_LOG:-/tmp/evtezo-stub-calls.log}
-export PATH PSModulePath MONO_IOMAP EVTEZO_STUB_LOG
+export PATH PSModulePath MONO_IOMAP EVTEZO_STUB_LOG SystemDrive SystemRoot windir
 unset _evtezo_stubs

@@ -198,3 +198,9 @@ function New-Object {
     }
     $shell
 }
+
+# The system drive: Windows paths such as "C:\Windows" (from $env:SystemRoot) resolve, here on
+# the file system's root, so Join-Path and Test-Path accept them as on Windows.
+if (-not (Get-PSDrive -Name C -ErrorAction SilentlyContinue)) {
+    New-PSDrive -Name C -PSProvider FileSystem -Root / -Scope Global | Out-Null
+}
