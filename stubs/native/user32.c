@@ -1,10 +1,11 @@
-/* Stand-in for user32.dll (Windows) on Linux/Mono, built as libuser32.so with Xlib.
+/* Stand-in for user32.dll (Windows) on Linux/Mono, built as libuser32.so with Xlib and XRes.
  * Covers the calls EvteZo P/Invokes: EnumWindows, IsWindowVisible, GetWindowText,
  * GetWindowTextLength, GetWindowThreadProcessId, ShutdownBlockReasonCreate/Destroy.
  * An HWND is an X window id. Strings are UTF-16 (the C# side uses CharSet.Unicode). */
 #include <X11/Xlib.h>
 #include <X11/Xatom.h>
 #include <X11/Xutil.h>
+#include <X11/extensions/XRes.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -156,7 +157,26 @@ int GetWindowText(HWND hwnd, uint16_t *buf, int max)
     return n;
 }
 
-/* pid from _NET_WM_PID (0 if absent); the "thread id" returned is the pid, or 0. */
+/* pid of the X client that created w, from the X-Resource extension (0 if unknown).
+ * Call with the lock held. */
+static uint32_t client_pid(Window w)
+{
+    int ev, err; uint32_t p = 0;
+    if (!XResQueryExtension(dpy, &ev, &err)) return 0;
+    XResClientIdSpec spec = { w, XRES_CLIENT_ID_PID_MASK };
+    long count = 0; XResClientIdValue *ids = NULL;
+    if (XResQueryClientIds(dpy, 1, &spec, &count, &ids) == Success) {
+        for (long i = 0; i < count && !p; i++) {
+            pid_t v = XResGetClientPid(&ids[i]);
+            if (v > 0) p = (uint32_t)v;
+        }
+        XResClientIdsDestroy(count, ids);
+    }
+    return p;
+}
+
+/* pid from _NET_WM_PID, else from the X server's record of the window's client (Mono's WinForms
+ * and plain Xt programs set no _NET_WM_PID); the "thread id" returned is the pid, or 0. */
 uint32_t GetWindowThreadProcessId(HWND hwnd, int32_t *pid)
 {
     uint32_t p = 0;
@@ -168,6 +188,7 @@ uint32_t GetWindowThreadProcessId(HWND hwnd, int32_t *pid)
             && data && type == XA_CARDINAL && fmt == 32 && n == 1)
             p = (uint32_t)*(unsigned long *)data;  /* format-32 items are longs in Xlib */
         if (data) XFree(data);
+        if (!p) p = client_pid((Window)(uintptr_t)hwnd);
         release();
     }
     if (pid) *pid = (int32_t)p;
