@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Windows.Forms;
 using EvteZo;
 using Microsoft.Win32;
@@ -55,16 +53,16 @@ namespace EvteZo.Tests
             {
                 old.SetValue("DODownloadMode", 3, RegistryValueKind.DWord);
             }
-            long logStart = StubLogLength();
+            long logStart = TestSupport.StubLogLength();
 
-            Call("BackupRegistryKeys");
-            Call("TryCreateRestorePoint");
+            TestSupport.Call(form, "BackupRegistryKeys");
+            TestSupport.Call(form, "TryCreateRestorePoint");
             foreach (string id in new[] { "delivery_optimization_p2p", "mouse_acceleration", "gaming_mmcss", "explorer_gallery" })
             {
                 Item(id).Execute(form);
             }
 
-            string backupRoot = (string)Field("backupRoot");
+            string backupRoot = TestSupport.Field<string>(form, "backupRoot");
             try
             {
                 string manifest = File.ReadAllText(Path.Combine(backupRoot, "backup-manifest.txt"));
@@ -78,7 +76,7 @@ namespace EvteZo.Tests
                 Directory.Delete(backupRoot, true);
             }
 
-            Assert.Contains("Checkpoint-Computer\t-Description\tSolbevia Cleanup Tool before cleanup\t-RestorePointType\tMODIFY_SETTINGS", StubLogSince(logStart));
+            Assert.Contains("Checkpoint-Computer\t-Description\tSolbevia Cleanup Tool before cleanup\t-RestorePointType\tMODIFY_SETTINGS", TestSupport.StubLogSince(logStart));
             Assert.Equal(0, RegistryValue(Registry.LocalMachine, @"SOFTWARE\Policies\Microsoft\Windows\DeliveryOptimization", "DODownloadMode", RegistryValueKind.DWord));
             Assert.Equal("0", RegistryValue(Registry.CurrentUser, @"Control Panel\Mouse", "MouseThreshold2", RegistryValueKind.String));
             Assert.Equal(-1, RegistryValue(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile", "NetworkThrottlingIndex", RegistryValueKind.DWord));
@@ -94,7 +92,7 @@ namespace EvteZo.Tests
             foreach (ListViewItem row in list.Items)
             {
                 CleanupItem item = (CleanupItem)row.Tag;
-                string script = (string)Call("BuildKeepFixesEnforcerScript", new List<CleanupItem> { item });
+                string script = (string)TestSupport.Call(form, "BuildKeepFixesEnforcerScript", new List<CleanupItem> { item });
                 HashSet<string> expected = new HashSet<string>();
                 foreach (string line in script.Split('\n').Select(l => l.Trim()))
                 {
@@ -114,7 +112,7 @@ namespace EvteZo.Tests
                     continue;
                 }
 
-                List<string> log = (List<string>)Field("logLines");
+                List<string> log = TestSupport.Field<List<string>>(form, "logLines");
                 int logStart = log.Count;
                 item.Execute(form);
                 HashSet<string> written = new HashSet<string>(log.Skip(logStart).Where(l => l.Contains("] Set ")).Select(l => l.Substring(l.IndexOf("] Set ") + 6).ToLowerInvariant()));
@@ -143,11 +141,11 @@ namespace EvteZo.Tests
         {
             string scriptPath = Path.Combine(MainForm.GetProgramDataToolPath("Enforcer"), "KeepFixesEnforced.ps1");
             List<CleanupItem> selection = new[] { "windows_update_pause", "mouse_acceleration", "telemetry_services" }.Select(Item).ToList();
-            long logStart = StubLogLength();
+            long logStart = TestSupport.StubLogLength();
 
-            Call("ConfigureKeepFixesEnforced", true, selection);
+            TestSupport.Call(form, "ConfigureKeepFixesEnforced", true, selection);
             string script = File.ReadAllText(scriptPath);
-            string calls = StubLogSince(logStart);
+            string calls = TestSupport.StubLogSince(logStart);
             Assert.Contains("Register-ScheduledTask\t-TaskName\tSolbevia Keep Fixes Enforced", calls);
             Assert.Equal(2, Regex.Matches(calls, "^New-ScheduledTaskTrigger\t", RegexOptions.Multiline).Count);
 
@@ -160,9 +158,9 @@ namespace EvteZo.Tests
                 "$tokens=$null;$errors=$null;$null=[System.Management.Automation.Language.Parser]::ParseFile('" + scriptPath.Replace('\\', '/').Replace("'", "''") + "',[ref]$tokens,[ref]$errors); Write-Output ('PARSE-ERRORS=' + $errors.Count); $errors | ForEach-Object { Write-Output $_.Message }";
             Assert.Equal(new[] { "EXISTING=0", "MISSING=1", "PARSE-ERRORS=0" }, RunPowerShell(probe));
 
-            Call("ConfigureKeepFixesEnforced", false, selection);
+            TestSupport.Call(form, "ConfigureKeepFixesEnforced", false, selection);
             Assert.False(File.Exists(scriptPath));
-            Assert.Contains("Get-ScheduledTask\t-TaskName\tSolbevia Keep Fixes Enforced", StubLogSince(logStart));
+            Assert.Contains("Get-ScheduledTask\t-TaskName\tSolbevia Keep Fixes Enforced", TestSupport.StubLogSince(logStart));
         }
 
         [Fact]
@@ -172,7 +170,7 @@ namespace EvteZo.Tests
             Item("driver_updates").Execute(form);
             Assert.Equal(1, RegistryValue(Registry.LocalMachine, @"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\AU", "NoAutoUpdate", RegistryValueKind.DWord));
 
-            Call("RestoreWindowsUpdatePolicyValues");
+            TestSupport.Call(form, "RestoreWindowsUpdatePolicyValues");
 
             using (RegistryKey au = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\AU"))
             {
@@ -185,15 +183,9 @@ namespace EvteZo.Tests
         public void ScanAppsGivesEachPackageRowItsCount()
         {
             form.Show();
-            Call("ScanSelectedPackages");
+            TestSupport.Call(form, "ScanSelectedPackages");
             List<ListViewItem> packageRows = list.Items.Cast<ListViewItem>().Where(row => ((CleanupItem)row.Tag).PackagePatterns.Length > 0).ToList();
-            Stopwatch watch = Stopwatch.StartNew();
-            while (TestSupport.FindButton(form, "Scan Apps").Enabled == false || packageRows.Any(row => row.SubItems[3].Text == "Ready"))
-            {
-                Assert.True(watch.Elapsed < TimeSpan.FromMinutes(4), "Scan Apps did not finish.");
-                Application.DoEvents();
-                Thread.Sleep(50);
-            }
+            Assert.True(TestSupport.WaitFor(() => TestSupport.FindButton(form, "Scan Apps").Enabled && !packageRows.Any(row => row.SubItems[3].Text == "Ready"), TimeSpan.FromMinutes(4)), "Scan Apps did not finish.");
 
             Assert.Equal(10, packageRows.Count);
             Assert.All(packageRows, row => Assert.Equal("0 match(es)", row.SubItems[3].Text));
@@ -246,23 +238,6 @@ namespace EvteZo.Tests
             return list.Items.Cast<ListViewItem>().Select(row => (CleanupItem)row.Tag).Single(item => item.Id == id);
         }
 
-        private object Call(string method, params object[] arguments)
-        {
-            try
-            {
-                return typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, arguments);
-            }
-            catch (TargetInvocationException ex)
-            {
-                throw ex.InnerException;
-            }
-        }
-
-        private object Field(string name)
-        {
-            return typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
-        }
-
         private static object RegistryValue(RegistryKey hive, string subKey, string name, RegistryValueKind kind)
         {
             using (RegistryKey key = hive.OpenSubKey(subKey))
@@ -289,21 +264,6 @@ namespace EvteZo.Tests
                 }
             }
             return paths;
-        }
-
-        private static long StubLogLength()
-        {
-            string log = Environment.GetEnvironmentVariable("EVTEZO_STUB_LOG");
-            return File.Exists(log) ? new FileInfo(log).Length : 0;
-        }
-
-        private static string StubLogSince(long offset)
-        {
-            using (FileStream stream = new FileStream(Environment.GetEnvironmentVariable("EVTEZO_STUB_LOG"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            {
-                stream.Seek(offset, SeekOrigin.Begin);
-                return new StreamReader(stream).ReadToEnd();
-            }
         }
 
         private static string[] RunPowerShell(string script)

@@ -49,7 +49,7 @@ namespace EvteZo.Tests
                     // Showing the window starts its own scan of installed entries.
                     uninstaller.Show();
                     ListView apps = TestSupport.FindControls<ListView>(uninstaller).Single();
-                    Assert.True(WaitFor(() => apps.Items.Cast<ListViewItem>().Any(item => item.Text == "Hunter Test Viewer")));
+                    Assert.True(TestSupport.WaitFor(() => apps.Items.Cast<ListViewItem>().Any(item => item.Text == "Hunter Test Viewer"), TimeSpan.FromSeconds(60)));
                     HunterWindowCandidate seen = null;
                     int ticks = 0;
                     System.Windows.Forms.Timer driver = new System.Windows.Forms.Timer { Interval = 250 };
@@ -96,7 +96,7 @@ namespace EvteZo.Tests
                     ListViewItem picked = apps.SelectedItems.Cast<ListViewItem>().Single();
                     Assert.Same(seen.MatchedApp, picked.Tag);
                     Assert.True(picked.Checked);
-                    Assert.True(WaitFor(() => ReadStubLog().Any(line => line == "explorer.exe\t/select," + program)));
+                    Assert.True(TestSupport.WaitFor(() => TestSupport.StubLogLinesSince(0).Any(line => line == "explorer.exe\t/select," + program), TimeSpan.FromSeconds(60)));
                 }
             }
             finally
@@ -137,7 +137,7 @@ namespace EvteZo.Tests
                     {
                         queue.Show();
                         TestSupport.FindButton(queue, "Start Queue").PerformClick();
-                        Assert.True(WaitFor(() => TestSupport.FindButton(queue, "Close").Enabled));
+                        Assert.True(TestSupport.WaitFor(() => TestSupport.FindButton(queue, "Close").Enabled, TimeSpan.FromSeconds(60)));
                         queue.Close();
                     }
 
@@ -188,32 +188,6 @@ namespace EvteZo.Tests
                 Assert.True(exited && smoke.ExitCode == 0, output + error.Result);
                 Assert.Contains("Smoke test passed.", output);
             }
-        }
-
-        /// <summary>
-        /// Pumps the message loop until the condition holds or 60 seconds pass.
-        /// </summary>
-        private static bool WaitFor(Func<bool> condition)
-        {
-            DateTime deadline = DateTime.UtcNow.AddSeconds(60);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > deadline)
-                {
-                    return false;
-                }
-
-                Application.DoEvents();
-                Thread.Sleep(50);
-            }
-
-            return true;
-        }
-
-        private static IEnumerable<string> ReadStubLog()
-        {
-            string path = Environment.GetEnvironmentVariable("EVTEZO_STUB_LOG");
-            return string.IsNullOrEmpty(path) || !File.Exists(path) ? Enumerable.Empty<string>() : File.ReadAllLines(path);
         }
     }
 }

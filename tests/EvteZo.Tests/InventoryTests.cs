@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using EvteZo;
@@ -58,12 +56,7 @@ namespace EvteZo.Tests
                     // Shown starts the scan; its result reaches the list through the UI context.
                     form.Show();
                     Label status = TestSupport.FindControls<Label>(form).First(label => label.Dock == DockStyle.Fill && label.Parent is TableLayoutPanel);
-                    Stopwatch wait = Stopwatch.StartNew();
-                    while (!status.Text.Contains("visible app(s)") && wait.Elapsed < TimeSpan.FromSeconds(120))
-                    {
-                        Application.DoEvents();
-                        Thread.Sleep(20);
-                    }
+                    TestSupport.WaitFor(() => status.Text.Contains("visible app(s)"), TimeSpan.FromSeconds(120));
 
                     ListView list = TestSupport.FindControls<ListView>(form).Single();
                     Assert.StartsWith(list.Items.Count + " visible app(s).", status.Text);
@@ -165,14 +158,14 @@ namespace EvteZo.Tests
             InstalledApplication unrelated = App("githubdesktop", "Chocolatey", "3.3.6", app => { app.IsPackageManagerEntry = true; app.PackageManagerName = "Chocolatey"; app.PackageManagerId = "githubdesktop"; });
             List<InstalledApplication> apps = new List<InstalledApplication> { view64, view32, otherVersion, startup, git, winget, choco, unrelated };
 
-            Invoke("MarkDuplicateAndMirroredEntries", apps);
+            TestSupport.Call(typeof(UninstallerForm), "MarkDuplicateAndMirroredEntries", apps);
 
             // The stale copy yields the primary role to the live one; both share the group key.
             Assert.True(view64.IsDuplicateCandidate);
             Assert.False(view32.IsDuplicateCandidate);
             Assert.Equal(view32.DuplicateGroupKey, view64.DuplicateGroupKey);
             Assert.Contains("Duplicate", view64.Flags);
-            Assert.Equal("Duplicate/mirror", Invoke("GetApplicationRating", view64));
+            Assert.Equal("Duplicate/mirror", TestSupport.Call(typeof(UninstallerForm), "GetApplicationRating", view64));
             Assert.False(otherVersion.IsDuplicateCandidate || startup.IsDuplicateCandidate);
             Assert.Equal(string.Empty, startup.DuplicateGroupKey);
             Assert.True(winget.IsPackageManagerMirror);
@@ -183,7 +176,7 @@ namespace EvteZo.Tests
             Assert.False(unrelated.IsPackageManagerMirror);
 
             // Marking again starts from clean marks and gives the same result.
-            Invoke("MarkDuplicateAndMirroredEntries", apps);
+            TestSupport.Call(typeof(UninstallerForm), "MarkDuplicateAndMirroredEntries", apps);
             Assert.True(view64.IsDuplicateCandidate && !view32.IsDuplicateCandidate && winget.IsPackageManagerMirror && !unrelated.IsPackageManagerMirror);
         }
 
@@ -201,7 +194,7 @@ namespace EvteZo.Tests
 
             Dictionary<string, PortableExecutableChoice> choices = new Dictionary<string, PortableExecutableChoice>(StringComparer.OrdinalIgnoreCase);
             object[] arguments = { root, root, 0, choices, 0, 500 };
-            typeof(UninstallerForm).GetMethod("CollectPortableExecutableChoices", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, arguments);
+            TestSupport.Call(typeof(UninstallerForm), "CollectPortableExecutableChoices", arguments);
 
             Assert.Equal(new[] { Path.Combine(root, "Nested"), Path.Combine(root, "ToolPortable") }, choices.Keys.OrderBy(key => key, StringComparer.Ordinal));
             Assert.Equal(Path.Combine(root, "ToolPortable", "ToolPortable.exe"), choices[Path.Combine(root, "ToolPortable")].ExecutablePath);
@@ -212,7 +205,7 @@ namespace EvteZo.Tests
             // hide every candidate below them.
             InstalledApplication owner = App("Tool", "Vendor", "1.0", app => app.InstallLocation = Path.Combine(root, "ToolPortable"));
             InstalledApplication careless = App("Careless", "Vendor", "1.0", app => app.InstallLocation = Path.GetTempPath());
-            HashSet<string> known = (HashSet<string>)Invoke("BuildKnownInstalledLocationSet", new List<InstalledApplication> { owner, careless });
+            HashSet<string> known = (HashSet<string>)TestSupport.Call(typeof(UninstallerForm), "BuildKnownInstalledLocationSet", new List<InstalledApplication> { owner, careless });
             Assert.Equal(new[] { Path.Combine(root, "ToolPortable") }, known);
         }
 
@@ -224,7 +217,7 @@ namespace EvteZo.Tests
         [InlineData(2097152L, "2.00 GB")]
         public void EstimatedSizeIsShownInTheLargestFittingUnit(long sizeKb, string expected)
         {
-            Assert.Equal(expected, Invoke("FormatEstimatedSize", sizeKb));
+            Assert.Equal(expected, TestSupport.Call(typeof(UninstallerForm), "FormatEstimatedSize", sizeKb));
         }
 
         [Theory]
@@ -234,7 +227,7 @@ namespace EvteZo.Tests
         [InlineData(null, "")]
         public void InstallDateIsShownAsIsoDate(string raw, string expected)
         {
-            Assert.Equal(expected, Invoke("FormatInstallDate", raw));
+            Assert.Equal(expected, TestSupport.Call(typeof(UninstallerForm), "FormatInstallDate", raw));
         }
 
         [Theory]
@@ -263,7 +256,7 @@ namespace EvteZo.Tests
         [InlineData(@"\Vendor\", "  ", "")]
         public void ScheduledTaskNameJoinsFolderAndName(string taskPath, string taskName, string expected)
         {
-            Assert.Equal(expected, Invoke("NormalizeScheduledTaskName", taskPath, taskName));
+            Assert.Equal(expected, TestSupport.Call(typeof(UninstallerForm), "NormalizeScheduledTaskName", taskPath, taskName));
         }
 
         [Theory]
@@ -272,12 +265,7 @@ namespace EvteZo.Tests
         [InlineData("{\"other\": \"x\"}", "")]
         public void JsonManifestValuesAreReadInPropertyOrder(string json, string expected)
         {
-            Assert.Equal(expected, Invoke("ReadJsonString", json, new[] { "appId", "displayName", "name" }));
-        }
-
-        private static object Invoke(string name, params object[] arguments)
-        {
-            return typeof(UninstallerForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, arguments);
+            Assert.Equal(expected, TestSupport.Call(typeof(UninstallerForm), "ReadJsonString", json, new[] { "appId", "displayName", "name" }));
         }
 
         private static InstalledApplication App(string name, string publisher, string version, Action<InstalledApplication> setup)

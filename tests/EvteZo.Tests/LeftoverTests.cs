@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Text;
 using EvteZo;
 using Microsoft.Win32;
@@ -29,17 +27,17 @@ namespace EvteZo.Tests
                 Assert.Equal(4, found.Count);
 
                 object[] arguments = { found, false, 0 };
-                List<string> results = (List<string>)Call(uninstaller, "ApplyLeftoverCandidates", arguments);
+                List<string> results = (List<string>)TestSupport.Call(uninstaller, "ApplyLeftoverCandidates", arguments);
                 Assert.Equal(0, (int)arguments[2]);
                 List<string> metadataFiles = results.Select(line => line.Substring(line.IndexOf(" -> ", StringComparison.Ordinal) + 4)).ToList();
                 fixture.Created.AddRange(metadataFiles.Select(Path.GetDirectoryName));
-                Assert.All(metadataFiles, file => Assert.StartsWith((string)Call(null, "GetLeftoverQuarantineDirectory"), file));
+                Assert.All(metadataFiles, file => Assert.StartsWith((string)TestSupport.Call(typeof(UninstallerForm), "GetLeftoverQuarantineDirectory"), file));
                 Assert.False(Directory.Exists(fixture.InstallFolder));
                 Assert.False(File.Exists(fixture.Shortcut));
 
                 foreach (string metadataFile in metadataFiles)
                 {
-                    Call(null, "RestoreLeftoverQuarantineFile", metadataFile);
+                    TestSupport.Call(typeof(UninstallerForm), "RestoreLeftoverQuarantineFile", metadataFile);
                 }
                 Assert.Equal("payload", File.ReadAllText(Path.Combine(fixture.InstallFolder, "app.dat")));
                 Assert.Equal("settings", File.ReadAllText(Path.Combine(fixture.SettingsFolder, "settings.ini")));
@@ -61,7 +59,7 @@ namespace EvteZo.Tests
                 HashSet<string> before = new HashSet<string>(Directory.Exists(backups) ? Directory.GetFiles(backups) : new string[0]);
 
                 object[] arguments = { found, true, 0 };
-                Call(uninstaller, "ApplyLeftoverCandidates", arguments);
+                TestSupport.Call(uninstaller, "ApplyLeftoverCandidates", arguments);
 
                 Assert.Equal(0, (int)arguments[2]);
                 string backup = Directory.GetFiles(backups, "*.reg").Single(file => !before.Contains(file));
@@ -69,7 +67,7 @@ namespace EvteZo.Tests
                 Assert.Contains("\"InstallPath\"=\"" + fixture.InstallFolder.Replace("\\", "\\\\") + "\"", File.ReadAllText(backup, Encoding.Unicode));
                 Assert.Null(Registry.CurrentUser.OpenSubKey(fixture.RegistryKey));
                 // Mono's registry gives key names back in lower case.
-                Assert.Contains(("sc.exe\tdelete\t" + fixture.ServiceName).ToLowerInvariant(), fixture.StubCalls().ToLowerInvariant());
+                Assert.Contains(("sc.exe\tdelete\t" + fixture.ServiceName).ToLowerInvariant(), TestSupport.StubLogSince(0).ToLowerInvariant());
             }
         }
 
@@ -82,7 +80,7 @@ namespace EvteZo.Tests
                 Environment.SetEnvironmentVariable("PATH", "/usr/bin:/bin");
                 try
                 {
-                    Assert.Throws<InvalidOperationException>(() => Call(null, "DeleteRegistryLeftover", "HKCU\\" + fixture.RegistryKey));
+                    Assert.Throws<InvalidOperationException>(() => TestSupport.Call(typeof(UninstallerForm), "DeleteRegistryLeftover", "HKCU\\" + fixture.RegistryKey));
                 }
                 finally
                 {
@@ -129,13 +127,12 @@ namespace EvteZo.Tests
         {
             string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             target = target == "~" ? home : target.Replace("~/", home + "/");
-            string log = Environment.GetEnvironmentVariable("EVTEZO_STUB_LOG");
-            long logLength = File.Exists(log) ? new FileInfo(log).Length : 0;
+            long logLength = TestSupport.StubLogLength();
             LeftoverCandidate candidate = new LeftoverCandidate { Kind = kind, Path = target, DeleteTarget = target, Confidence = "High" };
 
-            Assert.Throws<InvalidOperationException>(() => Call(null, "DeleteLeftoverCandidate", candidate));
+            Assert.Throws<InvalidOperationException>(() => TestSupport.Call(typeof(UninstallerForm), "DeleteLeftoverCandidate", candidate));
 
-            Assert.Equal(logLength, File.Exists(log) ? new FileInfo(log).Length : 0);
+            Assert.Equal(logLength, TestSupport.StubLogLength());
             if (kind == "Folder")
             {
                 Assert.True(Directory.Exists(target));
@@ -154,23 +151,9 @@ namespace EvteZo.Tests
             app.DisplayName = "Quorvane Widget";
             app.Publisher = "Quorvane Labs";
             app.InstallLocation = "/opt/Quorvane Widget";
-            List<string> tokens = (List<string>)Call(null, "BuildLeftoverNameTokens", app);
+            List<string> tokens = (List<string>)TestSupport.Call(typeof(UninstallerForm), "BuildLeftoverNameTokens", app);
 
-            Assert.Equal(expected, Call(null, "ClassifyLeftoverMetadataConfidence", app, tokens, name, command));
-        }
-
-        private static object Call(object target, string name, params object[] arguments)
-        {
-            MethodInfo method = typeof(UninstallerForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
-            try
-            {
-                return method.Invoke(method.IsStatic ? null : target, arguments);
-            }
-            catch (TargetInvocationException ex)
-            {
-                ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
-                throw;
-            }
+            Assert.Equal(expected, TestSupport.Call(typeof(UninstallerForm), "ClassifyLeftoverMetadataConfidence", app, tokens, name, command));
         }
 
         /// <summary>
@@ -236,14 +219,8 @@ namespace EvteZo.Tests
             {
                 List<InstalledApplication> apps = new List<InstalledApplication> { app };
                 apps.AddRange(others);
-                var found = (List<KeyValuePair<InstalledApplication, LeftoverCandidate>>)Call(null, "FindLeftoverCandidates", apps, level);
+                var found = (List<KeyValuePair<InstalledApplication, LeftoverCandidate>>)TestSupport.Call(typeof(UninstallerForm), "FindLeftoverCandidates", apps, level);
                 return found.Select(pair => pair.Value).ToList();
-            }
-
-            public string StubCalls()
-            {
-                string log = Environment.GetEnvironmentVariable("EVTEZO_STUB_LOG");
-                return File.Exists(log) ? File.ReadAllText(log) : string.Empty;
             }
 
             public void Dispose()

@@ -4,10 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Text;
-using System.Threading;
 using EvteZo;
 using Microsoft.Win32;
 using Xunit;
@@ -17,21 +14,6 @@ namespace EvteZo.Tests
     [Collection("Forms")]
     public class RestoreCenterTests
     {
-        /// <summary>Calls a private member of MainForm the way its button handler does.</summary>
-        private static object Call(object target, string name, params object[] args)
-        {
-            MethodInfo method = typeof(MainForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
-            try
-            {
-                return method.Invoke(target, args);
-            }
-            catch (TargetInvocationException ex)
-            {
-                ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
-                throw;
-            }
-        }
-
         private static string NewTempFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "evtezo-restore-tests-" + Guid.NewGuid().ToString("N"));
@@ -60,14 +42,14 @@ namespace EvteZo.Tests
                     // A button clicks only when it can be selected, so the window is shown first.
                     form.Show();
                     TestSupport.FindButton(form, "Save Diagnostics").PerformClick();
-                    List<string> logLines = (List<string>)typeof(MainForm).GetField("logLines", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                    List<string> logLines = TestSupport.Field<List<string>>(form, "logLines");
                     string saved = logLines.Last(line => line.Contains("Saved diagnostics to "));
                     diagnostics = saved.Substring(saved.IndexOf("Saved diagnostics to ") + "Saved diagnostics to ".Length);
                     string report = File.ReadAllText(diagnostics);
                     Assert.Contains(Path.GetFileName(startupBackup), report);
                     Assert.Contains(Path.GetFileName(crashReport), report.Substring(report.IndexOf("Recent crash reports:")));
 
-                    bundle = (string)Call(form, "SaveSupportBundle");
+                    bundle = (string)TestSupport.Call(form, "SaveSupportBundle");
                 }
 
                 string manifest = File.ReadAllText(Path.Combine(bundle, "manifest.txt"));
@@ -117,8 +99,8 @@ namespace EvteZo.Tests
                 using (MainForm form = new MainForm())
                 {
                     StringBuilder manifest = new StringBuilder();
-                    Call(form, "CopyRecentSupportFiles", manifest, bundle, "Label", source, "*.txt", 3, 100L);
-                    Call(form, "CopyRecentSupportFiles", manifest, bundle, "Missing", Path.Combine(source, "missing"), "*.txt", 3, 100L);
+                    TestSupport.Call(form, "CopyRecentSupportFiles", manifest, bundle, "Label", source, "*.txt", 3, 100L);
+                    TestSupport.Call(form, "CopyRecentSupportFiles", manifest, bundle, "Missing", Path.Combine(source, "missing"), "*.txt", 3, 100L);
                     string text = manifest.ToString();
 
                     Assert.Equal(Path.Combine("run-a", "m.txt"), File.ReadAllText(Path.Combine(bundle, "Label", "run-a", "m.txt")));
@@ -165,11 +147,11 @@ namespace EvteZo.Tests
 
                 using (MainForm form = new MainForm())
                 {
-                    Call(form, "ImportRegistryBackupFile", export);
+                    TestSupport.Call(form, "ImportRegistryBackupFile", export);
 
                     string notRegistry = Path.Combine(folder, "notes.reg");
                     File.WriteAllText(notRegistry, "plain text");
-                    InvalidOperationException refused = Assert.Throws<InvalidOperationException>(() => Call(form, "ImportRegistryBackupFile", notRegistry));
+                    InvalidOperationException refused = Assert.Throws<InvalidOperationException>(() => TestSupport.Call(form, "ImportRegistryBackupFile", notRegistry));
                     Assert.Contains("reg.exe import", refused.Message);
                 }
 
@@ -194,19 +176,14 @@ namespace EvteZo.Tests
             {
                 using (MainForm form = new MainForm())
                 {
-                    Call(form, "OpenFolderFromRestoreCenter", folder, "registry backups");
+                    TestSupport.Call(form, "OpenFolderFromRestoreCenter", folder, "registry backups");
                 }
 
                 Assert.True(Directory.Exists(folder));
                 // Explorer is started, not waited for, so its stand-in records the call a moment later.
-                string callLog = Environment.GetEnvironmentVariable("EVTEZO_STUB_LOG");
                 string expected = "explorer.exe\t" + folder.Replace("\\", "\\\\");
-                for (int i = 0; i < 100 && !(File.Exists(callLog) && File.ReadAllLines(callLog).Contains(expected)); i++)
-                {
-                    Thread.Sleep(100);
-                }
-
-                Assert.Contains(expected, File.ReadAllLines(callLog));
+                TestSupport.WaitFor(() => TestSupport.StubLogLinesSince(0).Contains(expected), TimeSpan.FromSeconds(60));
+                Assert.Contains(expected, TestSupport.StubLogLinesSince(0));
             }
             finally
             {
@@ -222,7 +199,7 @@ namespace EvteZo.Tests
         public void UpdateManifestValidationRefusesBadFields(string version, string url, string hashFormat, string expected)
         {
             UpdateManifest manifest = new UpdateManifest { LatestVersion = version, DownloadUrl = url, Sha256 = string.Format(hashFormat, new string('a', 64)) };
-            InvalidOperationException refused = Assert.Throws<InvalidOperationException>(() => Call(null, "ValidateUpdateManifest", manifest));
+            InvalidOperationException refused = Assert.Throws<InvalidOperationException>(() => TestSupport.Call(typeof(MainForm), "ValidateUpdateManifest", manifest));
             Assert.Contains(expected, refused.Message);
         }
 
@@ -247,21 +224,21 @@ namespace EvteZo.Tests
             LocalFileRequestCreator.FilePath = Path.Combine(folder, "EvteZo-new.exe");
             File.WriteAllBytes(LocalFileRequestCreator.FilePath, Encoding.ASCII.GetBytes("MZ not really a new version"));
             WebRequest.RegisterPrefix("https://evtezo-update.test/", new LocalFileRequestCreator());
-            string download = Path.Combine((string)Call(null, "GetUpdateCacheDirectory"), "EvteZo-99.0.0-tests.exe");
+            string download = Path.Combine((string)TestSupport.Call(typeof(MainForm), "GetUpdateCacheDirectory"), "EvteZo-99.0.0-tests.exe");
             try
             {
                 using (MainForm form = new MainForm())
                 {
                     UpdateManifest manifest = new UpdateManifest { LatestVersion = "99.0.0-tests", DownloadUrl = "https://evtezo-update.test/EvteZo.exe", Sha256 = new string('0', 64) };
-                    Call(null, "ValidateUpdateManifest", manifest);
+                    TestSupport.Call(typeof(MainForm), "ValidateUpdateManifest", manifest);
                     Assert.Equal("Solbevia Labs", manifest.Publisher);
 
-                    InvalidOperationException wrongHash = Assert.Throws<InvalidOperationException>(() => Call(form, "DownloadAndVerifyUpdate", manifest));
+                    InvalidOperationException wrongHash = Assert.Throws<InvalidOperationException>(() => TestSupport.Call(form, "DownloadAndVerifyUpdate", manifest));
                     Assert.StartsWith("Downloaded file hash did not match the published manifest.", wrongHash.Message);
                     Assert.False(File.Exists(download));
 
-                    manifest.Sha256 = (string)Call(null, "ComputeSha256", LocalFileRequestCreator.FilePath);
-                    InvalidOperationException unsigned = Assert.Throws<InvalidOperationException>(() => Call(form, "DownloadAndVerifyUpdate", manifest));
+                    manifest.Sha256 = (string)TestSupport.Call(typeof(MainForm), "ComputeSha256", LocalFileRequestCreator.FilePath);
+                    InvalidOperationException unsigned = Assert.Throws<InvalidOperationException>(() => TestSupport.Call(form, "DownloadAndVerifyUpdate", manifest));
                     Assert.Equal("Downloaded update is not trusted by Windows Authenticode: The file carries no signature.", unsigned.Message);
                     Assert.False(File.Exists(download));
                     Assert.False(File.Exists(download + ".verified.txt"));

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.ExceptionServices;
-using System.Threading;
 using System.Windows.Forms;
 using EvteZo;
 using Microsoft.Win32;
@@ -17,51 +14,11 @@ namespace EvteZo.Tests
     {
         private const string UninstallRoot = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
 
-        private static object Call(object target, string name, params object[] args)
-        {
-            Type type = target as Type ?? target.GetType();
-            MethodInfo method = type.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
-                .Single(m => m.Name == name && m.GetParameters().Length == args.Length);
-            try
-            {
-                return method.Invoke(target is Type ? null : target, args);
-            }
-            catch (TargetInvocationException ex)
-            {
-                ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
-                throw;
-            }
-        }
-
-        private static T Field<T>(object target, string name)
-        {
-            return (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
-        }
-
-        /// <summary>The stand-ins' call log (see stubs/README.md); an empty list before anything ran.</summary>
-        private static List<string> StubCalls()
-        {
-            string log = Environment.GetEnvironmentVariable("EVTEZO_STUB_LOG");
-            Assert.False(string.IsNullOrEmpty(log), "EVTEZO_STUB_LOG is not set; run through tests/run.sh.");
-            return File.Exists(log) ? File.ReadAllLines(log).ToList() : new List<string>();
-        }
-
-        private static void PumpUntil(Func<bool> done)
-        {
-            DateTime limit = DateTime.Now.AddMinutes(2);
-            while (!done())
-            {
-                Assert.True(DateTime.Now < limit, "Timed out waiting for the form.");
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
-        }
-
         /// <summary>Registry uninstall entries as the scan builds them from one uninstall root.</summary>
         private static List<InstalledApplication> ScanUninstallRoot(RegistryHive hive)
         {
             List<InstalledApplication> apps = new List<InstalledApplication>();
-            Call(typeof(UninstallerForm), "AddRegistryApplications", apps, new HashSet<string>(StringComparer.OrdinalIgnoreCase), hive, RegistryView.Registry64, UninstallRoot, "Test");
+            TestSupport.Call(typeof(UninstallerForm), "AddRegistryApplications", apps, new HashSet<string>(StringComparer.OrdinalIgnoreCase), hive, RegistryView.Registry64, UninstallRoot, "Test");
             return apps;
         }
 
@@ -69,7 +26,7 @@ namespace EvteZo.Tests
         public void QueueRunsEachEntryThroughTheStandInsReportsAndRetriesFailures()
         {
             string logDirectory = MainForm.GetUninstallerLogDirectoryForDiagnostics();
-            int callsBefore = StubCalls().Count;
+            long logStart = TestSupport.StubLogLength();
             InstalledApplication tool = new InstalledApplication { Id = "QueueTest|tool", DisplayName = "Queue Test Tool", Publisher = "Queue Labs", Type = "Desktop", Source = "Test", UninstallString = "\"C:\\Program Files\\Queue Test Tool\\unins000.exe\"" };
             InstalledApplication headset = new InstalledApplication { Id = "QueueTest|headset", DisplayName = "Queue Test Headset App", Publisher = "Queue Labs", Type = "Oculus", Source = "Test", IsOculusApp = true, OculusAppId = "queue-test" };
             List<string> reports = new List<string>();
@@ -79,15 +36,15 @@ namespace EvteZo.Tests
                 using (UninstallerForm uninstaller = new UninstallerForm(main))
                 {
                     IntPtr handle = uninstaller.Handle;
-                    List<InstalledApplication> installed = Field<List<InstalledApplication>>(uninstaller, "installedApps");
+                    List<InstalledApplication> installed = TestSupport.Field<List<InstalledApplication>>(uninstaller, "installedApps");
                     installed.AddRange(new[] { tool, headset });
-                    Call(uninstaller, "ApplyFilters");
-                    List<UninstallQueueEntry> entries = (List<UninstallQueueEntry>)Call(uninstaller, "BuildUninstallQueueEntries", new List<InstalledApplication> { tool, headset }, false);
+                    TestSupport.Call(uninstaller, "ApplyFilters");
+                    List<UninstallQueueEntry> entries = (List<UninstallQueueEntry>)TestSupport.Call(uninstaller, "BuildUninstallQueueEntries", new List<InstalledApplication> { tool, headset }, false);
                     using (UninstallQueueForm queue = new UninstallQueueForm(uninstaller, entries, false, true, false, true, "echo pre {name}", "echo post {name}"))
                     {
                         queue.Show();
                         TestSupport.FindButton(queue, "Start Queue").PerformClick();
-                        PumpUntil(() => !Field<bool>(queue, "isRunning") && Field<string>(queue, "lastReportPath").Length > 0);
+                        Assert.True(TestSupport.WaitFor(() => !TestSupport.Field<bool>(queue, "isRunning") && TestSupport.Field<string>(queue, "lastReportPath").Length > 0, TimeSpan.FromMinutes(2)), "Timed out waiting for the form.");
 
                         UninstallQueueEntry toolEntry = entries.Single(e => e.App == tool);
                         UninstallQueueEntry headsetEntry = entries.Single(e => e.App == headset);
@@ -95,23 +52,23 @@ namespace EvteZo.Tests
                         Assert.Equal("Failed", headsetEntry.Status);
                         Assert.False(string.IsNullOrEmpty(toolEntry.CloseRunningResult));
                         ListView list = TestSupport.FindControls<ListView>(uninstaller).First();
-                        PumpUntil(() => list.Items.Cast<ListViewItem>().Any(i => i.Tag == tool && i.SubItems.Cast<ListViewItem.ListViewSubItem>().Any(s => s.Text == "Launched")));
+                        Assert.True(TestSupport.WaitFor(() => list.Items.Cast<ListViewItem>().Any(i => i.Tag == tool && i.SubItems.Cast<ListViewItem.ListViewSubItem>().Any(s => s.Text == "Launched")), TimeSpan.FromMinutes(2)), "Timed out waiting for the form.");
 
-                        string report = Field<string>(queue, "lastReportPath");
+                        string report = TestSupport.Field<string>(queue, "lastReportPath");
                         reports.Add(report);
                         Assert.StartsWith(logDirectory, report);
                         Assert.Contains("Failed: 1", File.ReadAllText(report));
                         Assert.Contains("\"Launched\"", File.ReadAllText(Path.ChangeExtension(report, ".json")));
 
                         TestSupport.FindButton(queue, "Retry Failed").PerformClick();
-                        PumpUntil(() => headsetEntry.Attempts == 2 && !Field<bool>(queue, "isRunning"));
-                        reports.Add(Field<string>(queue, "lastReportPath"));
+                        Assert.True(TestSupport.WaitFor(() => headsetEntry.Attempts == 2 && !TestSupport.Field<bool>(queue, "isRunning"), TimeSpan.FromMinutes(2)), "Timed out waiting for the form.");
+                        reports.Add(TestSupport.Field<string>(queue, "lastReportPath"));
                         Assert.Equal(1, toolEntry.Attempts);
                         Assert.Equal("Failed", headsetEntry.Status);
                     }
                 }
 
-                List<string> calls = StubCalls().Skip(callsBefore).ToList();
+                List<string> calls = TestSupport.StubLogLinesSince(logStart);
                 Assert.Contains(calls, c => c.StartsWith("Checkpoint-Computer\t"));
                 Assert.Contains(calls, c => c.StartsWith("cmd.exe\t") && c.Contains("unins000.exe"));
                 // Mono splits the command line POSIX-style, so the stand-in records "{name}" as
@@ -149,11 +106,11 @@ namespace EvteZo.Tests
             try
             {
                 InstalledApplication app = ScanUninstallRoot(RegistryHive.CurrentUser).Single(a => a.DisplayName == "Entry Test Tool");
-                backup = (string)Call(typeof(UninstallerForm), "RemoveUninstallEntry", app, MainForm.GetProgramDataToolPath("UninstallerBackups"));
+                backup = (string)TestSupport.Call(typeof(UninstallerForm), "RemoveUninstallEntry", app, MainForm.GetProgramDataToolPath("UninstallerBackups"));
                 Assert.True(File.Exists(backup));
                 Assert.DoesNotContain(ScanUninstallRoot(RegistryHive.CurrentUser), a => a.DisplayName == "Entry Test Tool");
 
-                Call(typeof(UninstallerForm), "ImportUninstallEntryBackup", backup);
+                TestSupport.Call(typeof(UninstallerForm), "ImportUninstallEntryBackup", backup);
                 InstalledApplication restored = ScanUninstallRoot(RegistryHive.CurrentUser).Single(a => a.DisplayName == "Entry Test Tool");
                 Assert.Equal(app.UninstallString, restored.UninstallString);
                 using (RegistryKey child = Registry.CurrentUser.OpenSubKey(subKey + @"\Extra"))
@@ -187,10 +144,10 @@ namespace EvteZo.Tests
             {
                 List<InstalledApplication> apps = new List<InstalledApplication>();
                 HashSet<string> ids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                Call(typeof(UninstallerForm), "AddStartupRegistryEntries", apps, ids, RegistryHive.CurrentUser, RegistryView.Registry64, runKey, "Startup HKCU");
-                Call(typeof(UninstallerForm), "AddStartupFolderEntries", apps, ids, folder, "Startup folder");
+                TestSupport.Call(typeof(UninstallerForm), "AddStartupRegistryEntries", apps, ids, RegistryHive.CurrentUser, RegistryView.Registry64, runKey, "Startup HKCU");
+                TestSupport.Call(typeof(UninstallerForm), "AddStartupFolderEntries", apps, ids, folder, "Startup folder");
                 List<string> metadata = apps.Where(a => a.DisplayName == "EvteZoStartupTest" || a.DisplayName == "Startup Test")
-                    .Select(a => (string)Call(typeof(UninstallerForm), "BackupAndDisableStartupEntry", a, backups)).ToList();
+                    .Select(a => (string)TestSupport.Call(typeof(UninstallerForm), "BackupAndDisableStartupEntry", a, backups)).ToList();
                 Assert.Equal(2, metadata.Count);
                 Assert.False(File.Exists(startupFile));
                 using (RegistryKey run = Registry.CurrentUser.OpenSubKey(runKey))
@@ -198,7 +155,7 @@ namespace EvteZo.Tests
                     Assert.Null(run.GetValue("EvteZoStartupTest"));
                 }
 
-                metadata.ForEach(file => Call(typeof(UninstallerForm), "RestoreStartupBackupFile", file));
+                metadata.ForEach(file => TestSupport.Call(typeof(UninstallerForm), "RestoreStartupBackupFile", file));
                 Assert.Equal("@echo startup", File.ReadAllText(startupFile));
                 using (RegistryKey run = Registry.CurrentUser.OpenSubKey(runKey))
                 {
@@ -226,19 +183,19 @@ namespace EvteZo.Tests
             string text = Path.GetTempFileName();
             try
             {
-                Call(typeof(UninstallerForm), "SaveSelectedUninstallListXml", xml, new List<InstalledApplication> { kept });
+                TestSupport.Call(typeof(UninstallerForm), "SaveSelectedUninstallListXml", xml, new List<InstalledApplication> { kept });
                 HashSet<string> ids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 HashSet<string> names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 List<UninstallListRule> rules = new List<UninstallListRule>();
-                Call(typeof(UninstallerForm), "LoadXmlUninstallList", xml, ids, names, rules);
-                Assert.True((bool)Call(typeof(UninstallerForm), "MatchesUninstallListRules", kept, rules));
-                Assert.False((bool)Call(typeof(UninstallerForm), "MatchesUninstallListRules", other, rules));
+                TestSupport.Call(typeof(UninstallerForm), "LoadXmlUninstallList", xml, ids, names, rules);
+                Assert.True((bool)TestSupport.Call(typeof(UninstallerForm), "MatchesUninstallListRules", kept, rules));
+                Assert.False((bool)TestSupport.Call(typeof(UninstallerForm), "MatchesUninstallListRules", other, rules));
 
                 File.WriteAllLines(text, new[] { "# EvteZo uninstall list", "rule:publisher contains list labs" });
                 rules.Clear();
-                Call(typeof(UninstallerForm), "LoadTextUninstallList", text, ids, names, rules);
-                Assert.True((bool)Call(typeof(UninstallerForm), "MatchesUninstallListRules", kept, rules));
-                Assert.False((bool)Call(typeof(UninstallerForm), "MatchesUninstallListRules", other, rules));
+                TestSupport.Call(typeof(UninstallerForm), "LoadTextUninstallList", text, ids, names, rules);
+                Assert.True((bool)TestSupport.Call(typeof(UninstallerForm), "MatchesUninstallListRules", kept, rules));
+                Assert.False((bool)TestSupport.Call(typeof(UninstallerForm), "MatchesUninstallListRules", other, rules));
             }
             finally
             {
@@ -262,13 +219,13 @@ namespace EvteZo.Tests
             try
             {
                 string[] args = { "--uninstaller-cli", "--execute", "--query", "Headless Test Tool", "--out", plan };
-                int callsBefore = StubCalls().Count;
+                long logStart = TestSupport.StubLogLength();
                 Assert.Equal(2, UninstallerForm.RunAutomationCommand(args));
                 Assert.False(File.Exists(plan));
 
                 Assert.Equal(0, UninstallerForm.RunAutomationCommand(args.Concat(new[] { "--confirm-uninstall" }).ToArray()));
                 Assert.Contains("Headless Test Tool", File.ReadAllText(plan));
-                Assert.Contains(StubCalls().Skip(callsBefore), c => c == "cmd.exe\t/d\t/s\t/c\tHeadlessUninstall.exe /remove");
+                Assert.Contains(TestSupport.StubLogLinesSince(logStart), c => c == "cmd.exe\t/d\t/s\t/c\tHeadlessUninstall.exe /remove");
             }
             finally
             {
@@ -283,7 +240,7 @@ namespace EvteZo.Tests
         public void EntryBackupRefusesEverythingButUninstallKeys(string kind, bool runValue)
         {
             InstalledApplication app = new InstalledApplication { DisplayName = kind, RegistryHive = RegistryHive.CurrentUser, IsStartupEntry = runValue, RegistrySubKey = runValue ? @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run" : UninstallRoot };
-            Assert.Throws<InvalidOperationException>(() => Call(typeof(UninstallerForm), "BackupUninstallEntry", app, Path.GetTempPath()));
+            Assert.Throws<InvalidOperationException>(() => TestSupport.Call(typeof(UninstallerForm), "BackupUninstallEntry", app, Path.GetTempPath()));
         }
 
         [Fact]
@@ -293,7 +250,7 @@ namespace EvteZo.Tests
             try
             {
                 File.WriteAllText(file, "not a registry file");
-                Assert.Throws<InvalidOperationException>(() => Call(typeof(UninstallerForm), "ImportUninstallEntryBackup", file));
+                Assert.Throws<InvalidOperationException>(() => TestSupport.Call(typeof(UninstallerForm), "ImportUninstallEntryBackup", file));
             }
             finally
             {
@@ -311,7 +268,7 @@ namespace EvteZo.Tests
             using (MainForm main = new MainForm())
             using (UninstallerForm uninstaller = new UninstallerForm(main))
             {
-                Assert.Equal(expected, Call(uninstaller, "RegistryPathForRegedit", path));
+                Assert.Equal(expected, TestSupport.Call(uninstaller, "RegistryPathForRegedit", path));
             }
         }
 
@@ -322,7 +279,7 @@ namespace EvteZo.Tests
         [InlineData("  plain\tsigner ", "plain signer")]
         public void SignerIsTheCertificateCommonName(string subject, string expected)
         {
-            Assert.Equal(expected, Call(typeof(UninstallerForm), "CleanCertificateSubject", subject));
+            Assert.Equal(expected, TestSupport.Call(typeof(UninstallerForm), "CleanCertificateSubject", subject));
         }
     }
 }
