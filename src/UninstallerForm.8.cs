@@ -424,22 +424,22 @@ namespace EvteZo
             string lowerFile = fileName.ToLowerInvariant();
             string lowerCommand = normal.ToLowerInvariant();
 
-            // File names starting with "unins" and ending in ".exe", such as unins000.exe, get the
-            // silent switches appended.
-            if (lowerFile.StartsWith("unins", StringComparison.OrdinalIgnoreCase) && lowerFile.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
-            {
-                return normal + " /VERYSILENT /SUPPRESSMSGBOXES /NORESTART";
-            }
-
-            // uninstall.exe, uninstaller.exe and uninst.exe get /S only when the command also
-            // mentions nsis or has the file after a backslash; any other file name gives an empty
-            // result.
+            // uninstall.exe, uninstaller.exe and uninst.exe get /S when the command also mentions
+            // nsis or has the file after a backslash. They are tested first, since they also
+            // start with "unins".
             if ((lowerFile == "uninstall.exe" || lowerFile == "uninstaller.exe" || lowerFile == "uninst.exe") &&
                 (lowerCommand.IndexOf("nsis", StringComparison.OrdinalIgnoreCase) >= 0 ||
                  lowerCommand.IndexOf("\\uninstall.exe", StringComparison.OrdinalIgnoreCase) >= 0 ||
                  lowerCommand.IndexOf("\\uninst.exe", StringComparison.OrdinalIgnoreCase) >= 0))
             {
                 return normal + " /S";
+            }
+
+            // Other file names starting with "unins" and ending in ".exe", such as unins000.exe,
+            // get the silent switches appended; any other file name gives an empty result.
+            if (lowerFile.StartsWith("unins", StringComparison.OrdinalIgnoreCase) && lowerFile.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+            {
+                return normal + " /VERYSILENT /SUPPRESSMSGBOXES /NORESTART";
             }
 
             return string.Empty;

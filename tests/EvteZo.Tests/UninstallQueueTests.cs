@@ -235,6 +235,15 @@ namespace EvteZo.Tests
         }
 
         [Theory]
+        [InlineData(@"""C:\Program Files\Litware Notes\uninst.exe""", " /S")]
+        [InlineData(@"""C:\Program Files\Litware Notes\unins000.exe""", " /VERYSILENT /SUPPRESSMSGBOXES /NORESTART")]
+        public void QuietCommandGivesNsisUninstallersSlashSAndInnoOnesTheirSilentSwitches(string uninstallString, string switches)
+        {
+            InstalledApplication app = new InstalledApplication { DisplayName = "Litware Notes", UninstallString = uninstallString };
+            Assert.Equal(uninstallString + switches, TestSupport.Call(typeof(UninstallerForm), "GetQuietUninstallCommand", app));
+        }
+
+        [Theory]
         [InlineData("Uninstall root itself", false)]
         [InlineData("Run value", true)]
         public void EntryBackupRefusesEverythingButUninstallKeys(string kind, bool runValue)
