@@ -98,9 +98,11 @@ namespace EvteZo.Tests
         {
             using (LeftoverFixture fixture = new LeftoverFixture())
             {
-                // A second app whose install folder is the roaming AppData root itself.
+                // A second app of the same publisher whose install folder is the roaming AppData
+                // root itself.
                 InstalledApplication rootApp = new InstalledApplication();
                 rootApp.DisplayName = fixture.Name + " Sync";
+                rootApp.Publisher = fixture.Publisher;
                 rootApp.InstallLocation = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 
                 List<LeftoverCandidate> found = fixture.Scan(level, rootApp);
@@ -158,9 +160,9 @@ namespace EvteZo.Tests
 
         /// <summary>
         /// Leftovers of a removed app with a unique name: its install folder (with a service whose
-        /// program lies inside it), a settings folder under its publisher's roaming folder, a
-        /// cache folder (Medium), a folder named after the name's first word (Low), a desktop
-        /// shortcut and an HKCU key under its publisher.
+        /// program lies inside it), a settings folder in a roaming folder and an HKCU key, both
+        /// named after its publisher's short name (which are not offered themselves), a cache
+        /// folder (Medium), a folder named after a part of its name (Low) and a desktop shortcut.
         /// </summary>
         private sealed class LeftoverFixture : IDisposable
         {
@@ -173,7 +175,7 @@ namespace EvteZo.Tests
             public readonly string RegistryKey;
             public readonly string ServiceName;
             private readonly string prefix;
-            private readonly string publisher;
+            public readonly string Publisher;
             private readonly string root;
             private readonly InstalledApplication app = new InstalledApplication();
 
@@ -181,23 +183,23 @@ namespace EvteZo.Tests
             {
                 prefix = "Quorvane" + new string(Guid.NewGuid().ToString("N").Take(6).Select(c => (char)('a' + Convert.ToInt32(c.ToString(), 16))).ToArray());
                 Name = prefix + " Widget";
-                publisher = prefix + " Labs";
+                Publisher = prefix + " Labs";
                 root = Path.Combine(Path.GetTempPath(), "evtezo-leftover-test-" + Guid.NewGuid().ToString("N"));
                 string roaming = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                 string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 InstallFolder = Path.Combine(root, "Program Files", Name);
-                SettingsFolder = Path.Combine(roaming, publisher, Name);
+                SettingsFolder = Path.Combine(roaming, prefix, Name);
                 CacheFolder = Path.Combine(local, Name + " Cache");
                 Shortcut = Path.Combine(desktop, Name + ".lnk");
-                RegistryKey = "Software\\" + publisher + "\\" + Name;
+                RegistryKey = "Software\\" + prefix + "\\" + Name;
                 ServiceName = prefix + "Svc";
-                Created.AddRange(new[] { root, Path.Combine(roaming, publisher), CacheFolder, Path.Combine(local, prefix), Shortcut });
+                Created.AddRange(new[] { root, Path.Combine(roaming, prefix), CacheFolder, Path.Combine(local, prefix + "Widg"), Shortcut });
 
                 Write(Path.Combine(InstallFolder, "app.dat"), "payload");
                 Write(Path.Combine(SettingsFolder, "settings.ini"), "settings");
                 Directory.CreateDirectory(CacheFolder);
-                Directory.CreateDirectory(Path.Combine(local, prefix));
+                Directory.CreateDirectory(Path.Combine(local, prefix + "Widg"));
                 Write(Shortcut, "shortcut");
                 using (RegistryKey key = Registry.CurrentUser.CreateSubKey(RegistryKey))
                 {
@@ -211,7 +213,7 @@ namespace EvteZo.Tests
                 }
 
                 app.DisplayName = Name;
-                app.Publisher = publisher;
+                app.Publisher = Publisher;
                 app.InstallLocation = InstallFolder;
             }
 
@@ -230,7 +232,7 @@ namespace EvteZo.Tests
                     if (Directory.Exists(path)) Directory.Delete(path, true);
                     else if (File.Exists(path)) File.Delete(path);
                 }
-                Registry.CurrentUser.DeleteSubKeyTree("Software\\" + publisher, false);
+                Registry.CurrentUser.DeleteSubKeyTree("Software\\" + prefix, false);
                 Registry.LocalMachine.DeleteSubKeyTree("SYSTEM\\CurrentControlSet\\Services\\" + ServiceName, false);
             }
 
