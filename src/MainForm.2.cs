@@ -203,10 +203,10 @@ namespace EvteZo
             rightLayout.Controls.Add(warning, 0, 3);
 
             var bottom = new FlowLayoutPanel();
-            bottom.Dock = DockStyle.Top;
+            bottom.Dock = DockStyle.Fill;
             bottom.FlowDirection = FlowDirection.TopDown;
             bottom.WrapContents = false;
-            bottom.AutoSize = true;
+            bottom.AutoScroll = true;
             bottom.Padding = new Padding(0);
             rightLayout.Controls.Add(bottom, 0, 4);
 
