@@ -822,7 +822,7 @@ namespace EvteZo
 
         /// <summary>
         /// The order of the checks matters. MSI is recognized before any file-name pattern, and
-        /// unins*.exe is taken as Inno Setup before the generic uninstall.exe names are checked.
+        /// the generic uninstall.exe names are checked before unins*.exe is taken as Inno Setup.
         /// </summary>
         private static string DescribeUninstallCommandEngine(string command)
         {
@@ -838,10 +838,6 @@ namespace EvteZo
             {
                 return "MSI / Windows Installer";
             }
-            if (file.StartsWith("unins", StringComparison.OrdinalIgnoreCase) && file.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
-            {
-                return "Inno Setup";
-            }
             if (file == "uninstall.exe" || file == "uninstaller.exe" || file == "uninst.exe")
             {
                 // An uninstall.exe-style name without these hints falls through to the later
@@ -850,6 +846,10 @@ namespace EvteZo
                 {
                     return "NSIS or vendor EXE";
                 }
+            }
+            if (file.StartsWith("unins", StringComparison.OrdinalIgnoreCase) && file.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+            {
+                return "Inno Setup";
             }
             if (lower.IndexOf("installshield", StringComparison.OrdinalIgnoreCase) >= 0 || lower.IndexOf("setup.exe", StringComparison.OrdinalIgnoreCase) >= 0)
             {

@@ -235,12 +235,13 @@ namespace EvteZo.Tests
         }
 
         [Theory]
-        [InlineData(@"""C:\Program Files\Litware Notes\uninst.exe""", " /S")]
-        [InlineData(@"""C:\Program Files\Litware Notes\unins000.exe""", " /VERYSILENT /SUPPRESSMSGBOXES /NORESTART")]
-        public void QuietCommandGivesNsisUninstallersSlashSAndInnoOnesTheirSilentSwitches(string uninstallString, string switches)
+        [InlineData(@"""C:\Program Files\Litware Notes\uninst.exe""", " /S", "NSIS or vendor EXE")]
+        [InlineData(@"""C:\Program Files\Litware Notes\unins000.exe""", " /VERYSILENT /SUPPRESSMSGBOXES /NORESTART", "Inno Setup")]
+        public void QuietCommandGivesNsisUninstallersSlashSAndInnoOnesTheirSilentSwitches(string uninstallString, string switches, string engine)
         {
             InstalledApplication app = new InstalledApplication { DisplayName = "Litware Notes", UninstallString = uninstallString };
             Assert.Equal(uninstallString + switches, TestSupport.Call(typeof(UninstallerForm), "GetQuietUninstallCommand", app));
+            Assert.Equal(engine, UninstallerForm.AnalyzeCommandForQueue(app, true).Engine);
         }
 
         [Theory]
