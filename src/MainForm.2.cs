@@ -679,14 +679,19 @@ namespace EvteZo
                 throw new InvalidOperationException("Downloaded update did not include a readable publisher certificate: " + ex.Message, ex);
             }
 
-            // A blank expected publisher falls back to the default, just as ValidateUpdateManifest
-            // does.
-            string expected = string.IsNullOrWhiteSpace(expectedPublisher) ? DefaultUpdatePublisher : expectedPublisher.Trim();
+            // The app's own publisher is the only accepted signer. A blank expected publisher falls
+            // back to it, just as ValidateUpdateManifest does, and a manifest naming another one
+            // is refused.
+            string expected = DefaultUpdatePublisher;
+            if (!string.IsNullOrWhiteSpace(expectedPublisher) && !expectedPublisher.Trim().Equals(expected, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new InvalidOperationException("The update manifest names publisher '" + expectedPublisher.Trim() + "', not '" + expected + "'.");
+            }
             string subject = certificate.Subject ?? string.Empty;
             string simpleName = certificate.GetNameInfo(X509NameType.SimpleName, false) ?? string.Empty;
-            // The publisher matches if the expected text appears anywhere, ignoring case, in
-            // either the full Subject or the simple name.
-            if (subject.IndexOf(expected, StringComparison.OrdinalIgnoreCase) < 0 && simpleName.IndexOf(expected, StringComparison.OrdinalIgnoreCase) < 0)
+            // The publisher matches only if the certificate's simple name is the expected name,
+            // ignoring case.
+            if (!simpleName.Equals(expected, StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidOperationException("Downloaded update was signed by '" + subject + "', not '" + expected + "'.");
             }
