@@ -151,7 +151,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 
    private void RemoveTeamsChat()
    {
-      RemoveAppxPackagesByPattern("Teams personal and Windows Chat", new[] { "*MSTeams*", "*MicrosoftTeams*", "*Microsoft.Getstarted*" });
+      RemoveAppxPackagesByPattern("Teams personal and Windows Chat", new[] { "*MSTeams*", "*MicrosoftTeams*" });
       TrySetRegistryDword(Microsoft.Win32.RegistryHive.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "TaskbarMn", 0);
    }
 
@@ -306,13 +306,16 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
             continue;
          }
 
+         bool found = false;
          try
          {
             // Reading Status on a service that does not exist throws InvalidOperationException,
-            // which is treated here as "not installed".
+            // which is treated here as "not installed". The same exception from Stop, once the
+            // service was found, means it could not be stopped.
             using (var sc = new System.ServiceProcess.ServiceController(name))
             {
                var status = sc.Status;
+               found = true;
                if (status == System.ServiceProcess.ServiceControllerStatus.Running || status == System.ServiceProcess.ServiceControllerStatus.Paused)
                {
                   sc.Stop();
@@ -323,7 +326,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
                }
             }
          }
-         catch (System.InvalidOperationException)
+         catch (System.InvalidOperationException) when (!found)
          {
             Log("Service not found: " + name, "INFO");
             // A missing service skips the sc.exe call entirely.

@@ -483,9 +483,6 @@ namespace EvteZo
                 "*Microsoft.GamingApp*", "*Microsoft.XboxApp*", "*Microsoft.XboxGamingOverlay*", "*Microsoft.XboxGameOverlay*",
                 "*Microsoft.Xbox.TCUI*", "*Microsoft.XboxSpeechToTextOverlay*", "*Microsoft.XboxIdentityProvider*", "*Microsoft.XboxGameCallableUI*"));
 
-            // "*Microsoft.Getstarted*" is listed here and also under maps_feedback_3d. Both items
-            // are selected by default, so both target Tips/Get Started, and removing it from one
-            // list still leaves it covered by the other.
             cleanupItems.Add(new CleanupItem(
                 "teams_chat",
                 "Apps",
@@ -494,7 +491,7 @@ namespace EvteZo
                 true,
                 "Removes consumer Teams/Chat packages and hides the Windows 11 chat taskbar entry.",
                 app => app.RemoveTeamsChat(),
-                "*MSTeams*", "*MicrosoftTeams*", "*Microsoft.Getstarted*"));
+                "*MSTeams*", "*MicrosoftTeams*"));
 
             cleanupItems.Add(new CleanupItem(
                 "clipchamp_office_solitaire",
