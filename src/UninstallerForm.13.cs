@@ -203,17 +203,18 @@ namespace EvteZo
             target = string.Empty;
 
             // The executable is searched in order: uninstall command, portable path, display icon,
-            // then the first .exe at the top of the install folder.
+            // then the first .exe at the top of the install folder. Each step is taken while no
+            // existing file was found, so a bare "MsiExec.exe" or a missing file falls through.
             string path = ExtractExecutablePath(app.UninstallString);
-            if (string.IsNullOrWhiteSpace(path))
+            if (!File.Exists(path))
             {
                 path = app.PortableExecutablePath;
             }
-            if (string.IsNullOrWhiteSpace(path))
+            if (!File.Exists(path))
             {
                 path = ExtractExecutablePath(app.DisplayIcon);
             }
-            if (string.IsNullOrWhiteSpace(path) && !string.IsNullOrWhiteSpace(app.InstallLocation) && Directory.Exists(app.InstallLocation))
+            if (!File.Exists(path) && !string.IsNullOrWhiteSpace(app.InstallLocation) && Directory.Exists(app.InstallLocation))
             {
                 try
                 {

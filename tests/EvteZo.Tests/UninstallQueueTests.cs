@@ -291,5 +291,26 @@ namespace EvteZo.Tests
         {
             Assert.Equal(expected, TestSupport.Call(typeof(UninstallerForm), "CleanCertificateSubject", subject));
         }
+
+        [Fact]
+        public void SignatureCheckFallsBackToTheInstallFolderWhenTheUninstallerIsTheSystemInstaller()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "evtezo-signature-" + Guid.NewGuid().ToString("N"));
+            string program = Path.Combine(folder, "widget.exe");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(program, "program");
+            try
+            {
+                InstalledApplication app = new InstalledApplication { DisplayName = "Widget", UninstallString = "MsiExec.exe /X{12345678-ABCD-EF01-2345-6789ABCDEF01}", InstallLocation = folder };
+                object[] arguments = { app, null, null, null };
+                TestSupport.Call(typeof(UninstallerForm), "GetAuthenticodeSignatureInfo", arguments);
+                Assert.Equal(program, arguments[3]);
+                Assert.NotEqual("No EXE", arguments[1]);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
     }
 }
