@@ -82,8 +82,8 @@ namespace EvteZo
 
         /// <summary>
         /// Moves a leftover into its own entry folder under quarantineRoot and returns the path of
-        /// the metadata file that restore needs. The order is: check the path, copy, delete the
-        /// original, then write the metadata.
+        /// the metadata file that restore needs. The order is: check the path, copy, write the
+        /// metadata, then delete the original.
         /// </summary>
         private static string QuarantineLeftoverCandidate(LeftoverCandidate candidate, string quarantineRoot)
         {
@@ -132,7 +132,6 @@ namespace EvteZo
                 // The copy runs before the delete. If the copy throws, the original is still in
                 // place. The delete only runs once the whole tree has reached the payload.
                 CopyDirectory(fullPath, payloadPath);
-                Directory.Delete(fullPath, true);
             }
             else
             {
@@ -141,13 +140,21 @@ namespace EvteZo
                 // Overwrite is off. The payload folder was created just above inside a fresh
                 // entry, so no file should already be there.
                 File.Copy(fullPath, payloadPath, false);
-                File.Delete(fullPath);
             }
 
             string metadataPath = Path.Combine(entryRoot, "quarantine.solbevia-leftover.xml");
-            // The metadata is written last. If an earlier step throws, the entry folder can be
-            // left holding a payload with no metadata file to restore from.
+            // The metadata is written before the original is deleted, so a delete that fails
+            // partway still leaves a payload that restore can put back. If the copy throws, the
+            // entry folder can be left holding a payload with no metadata file.
             WriteLeftoverQuarantineMetadata(metadataPath, candidate, targetType, fullPath, payloadPath);
+            if (isDirectory)
+            {
+                Directory.Delete(fullPath, true);
+            }
+            else
+            {
+                File.Delete(fullPath);
+            }
             return metadataPath;
         }
 

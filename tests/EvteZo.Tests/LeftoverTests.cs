@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -43,6 +44,36 @@ namespace EvteZo.Tests
                 Assert.Equal("settings", File.ReadAllText(Path.Combine(fixture.SettingsFolder, "settings.ini")));
                 Assert.True(File.Exists(fixture.Shortcut));
                 Assert.True(Directory.Exists(fixture.CacheFolder));
+            }
+        }
+
+        [Fact]
+        public void QuarantineWhoseDeleteFailsPartwayStillLeavesARestorableEntry()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "evtezo-quarantine-test-" + Guid.NewGuid().ToString("N"));
+            string folder = Path.Combine(root, "Widget");
+            string inUse = Path.Combine(folder, "in-use.dat");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "app.dat"), "payload");
+            File.WriteAllText(inUse, "in use");
+            // An immutable file stands in for a file in use: the recursive delete fails on it.
+            Process.Start("chattr", "+i \"" + inUse + "\"").WaitForExit();
+            try
+            {
+                LeftoverCandidate candidate = new LeftoverCandidate { Kind = "Folder", Path = folder, DeleteTarget = folder };
+                Assert.ThrowsAny<Exception>(() => TestSupport.Call(typeof(UninstallerForm), "QuarantineLeftoverCandidate", candidate, Path.Combine(root, "quarantine")));
+                string metadata = Assert.Single(Directory.GetFiles(Path.Combine(root, "quarantine"), "*.xml", SearchOption.AllDirectories));
+
+                Process.Start("chattr", "-i \"" + inUse + "\"").WaitForExit();
+                Directory.Delete(folder, true);
+                TestSupport.Call(typeof(UninstallerForm), "RestoreLeftoverQuarantineFile", metadata);
+                Assert.Equal("payload", File.ReadAllText(Path.Combine(folder, "app.dat")));
+                Assert.Equal("in use", File.ReadAllText(inUse));
+            }
+            finally
+            {
+                Process.Start("chattr", "-i \"" + inUse + "\"").WaitForExit();
+                Directory.Delete(root, true);
             }
         }
 
