@@ -397,8 +397,8 @@ namespace EvteZo {
         {
             string path = (value ?? string.Empty).Trim().Trim('"');
             // A leading '?' or '!' before a drive letter is dropped, so "?C:\App\a.dll" becomes
-            // "C:\App\a.dll". The Length > 2 check keeps a bare "?:" untouched.
-            if (path.Length > 2 && path[1] == ':' && (path[0] == '?' || path[0] == '!')) path = path.Substring(1);
+            // "C:\App\a.dll". The Length > 2 check keeps a bare "?C" untouched.
+            if (path.Length > 2 && path[2] == ':' && (path[0] == '?' || path[0] == '!')) path = path.Substring(1);
             // Both native and Win32 long-path prefixes are removed before the path is expanded and
             // rooted.
             if (path.StartsWith(@"\??\", StringComparison.OrdinalIgnoreCase)) path = path.Substring(4);
