@@ -373,6 +373,7 @@ namespace EvteZo
                     ListViewItem replacement = CreateQueueRow(entry);
                     queueListView.Items.RemoveAt(index);
                     queueListView.Items.Insert(index, replacement);
+                    queueListView.SelectedItems.Clear();
                     replacement.Selected = true;
                     replacement.EnsureVisible();
                     break;
