@@ -680,7 +680,8 @@ namespace EvteZo
             }
             if (field == "type")
             {
-                return ContainsIgnoreCase(app.Type, value);
+                // The combined "Desktop/MSI" value matches as the type filter's option does.
+                return ContainsIgnoreCase(app.Type, value) || (value.Equals("Desktop/MSI", StringComparison.OrdinalIgnoreCase) && MatchesTypeFilter(app, "Desktop/MSI"));
             }
             if (field == "source")
             {
