@@ -214,8 +214,10 @@ namespace EvteZo
                     {
                         sb.AppendLine("echo Running pre-hook for: " + EscapeBatchText(app == null ? "(unknown app)" : app.DisplayName));
                         // The hook is run through "call" so that a hook naming another batch file
-                        // returns control to this script instead of ending it.
-                        sb.AppendLine("call " + ExpandQueueHookCommand(preHook, app, quiet));
+                        // returns control to this script instead of ending it. A caret does not
+                        // escape "%" in a batch file: the values' "^%" becomes "%%%%", which the
+                        // file's parse and call's second one turn back into "%".
+                        sb.AppendLine("call " + ExpandQueueHookCommand(preHook, app, quiet).Replace("^%", "%%%%"));
                         sb.AppendLine("if errorlevel 1 (");
                         sb.AppendLine("  echo ERROR: Pre-hook failed. Skipping " + EscapeBatchText(app == null ? "(unknown app)" : app.DisplayName) + ".");
                         // The label carries the queue index so every entry gets its own jump
@@ -235,7 +237,7 @@ namespace EvteZo
                     if (!string.IsNullOrWhiteSpace(postHook))
                     {
                         sb.AppendLine("  echo Running post-hook for: " + EscapeBatchText(app == null ? "(unknown app)" : app.DisplayName));
-                        sb.AppendLine("  call " + ExpandQueueHookCommand(postHook, app, quiet));
+                        sb.AppendLine("  call " + ExpandQueueHookCommand(postHook, app, quiet).Replace("^%", "%%%%"));
                         sb.AppendLine("  if errorlevel 1 echo WARN: Post-hook returned a nonzero exit code.");
                     }
                     sb.AppendLine(")");
@@ -377,9 +379,10 @@ namespace EvteZo
 
         /// <summary>
         /// The token is escaped before use as a pattern, so its braces match literally. Matching
-        /// ignores case, so {NAME} is replaced too.
+        /// ignores case, so {NAME} is replaced too. The value is inserted as it is, so a "$" in it
+        /// is no substitution pattern.
         /// </summary>
-        private static void ReplaceHookToken(ref string command, string token, string value) { command = Regex.Replace(command ?? string.Empty, Regex.Escape(token), QuoteHookTokenValue(value), RegexOptions.IgnoreCase); }
+        private static void ReplaceHookToken(ref string command, string token, string value) { string quoted = QuoteHookTokenValue(value); command = Regex.Replace(command ?? string.Empty, Regex.Escape(token), match => quoted, RegexOptions.IgnoreCase); }
         /// <summary>
         /// Each substituted value is wrapped in double quotes with inner quotes doubled, and "%"
         /// gets a caret. Newlines become spaces so a value cannot split the generated line. For
