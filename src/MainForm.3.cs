@@ -625,9 +625,9 @@ namespace EvteZo
                 registryBackupButton.Click += delegate { OpenFolderFromRestoreCenter(GetProgramDataToolPath("Backups"), "registry backups"); };
                 buttonPanel.Controls.Add(registryBackupButton);
 
-                Button safeModeButton = CreateButton("Open Uninstaller Backups", 174);
-                safeModeButton.Click += delegate { OpenFolderFromRestoreCenter(GetProgramDataToolPath("UninstallerBackups"), "uninstaller backups"); };
-                buttonPanel.Controls.Add(safeModeButton);
+                Button uninstallerBackupsButton = CreateButton("Open Uninstaller Backups", 174);
+                uninstallerBackupsButton.Click += delegate { OpenFolderFromRestoreCenter(GetProgramDataToolPath("UninstallerBackups"), "uninstaller backups"); };
+                buttonPanel.Controls.Add(uninstallerBackupsButton);
 
                 Button leftoverButton = CreateButton("Open Quarantine", 124);
                 leftoverButton.Click += delegate { OpenFolderFromRestoreCenter(GetProgramDataToolPath("LeftoverQuarantine"), "leftover quarantine"); };

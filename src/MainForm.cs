@@ -315,7 +315,7 @@ namespace EvteZo
                 app => app.ApplyGamingMultimediaProfile()));
 
             // This item and the ones down to search_indexing_service trade power use, background
-            // features or search quality for gaming performance. All of them start unselected and
+            // features or search quality for gaming performance. Most of them start unselected and
             // rated Medium.
             cleanupItems.Add(new CleanupItem(
                 "power_throttling",
