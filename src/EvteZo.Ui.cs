@@ -389,7 +389,7 @@ namespace EvteZo {
             directory = NormalizeDirectoryPath(directory);
             // The roots are capped at 8 and de-duplicated case-insensitively. FileCount still
             // grows for every claim, so it can reflect far more paths than Roots lists.
-            if (!string.IsNullOrWhiteSpace(directory) && current.Roots.Count < 8 && !current.Roots.Contains(directory, StringComparer.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(directory) && current.Roots.Count < MsiComponentRootLimit && !current.Roots.Contains(directory, StringComparer.OrdinalIgnoreCase))
                 current.Roots.Add(directory);
         }
 

@@ -113,10 +113,10 @@ namespace EvteZo
                     continue;
                 }
 
-                // Columns 8 and 9 hold signature status and signer; the target path is received
-                // but not displayed.
-                item.SubItems[8].Text = signatureStatus;
-                item.SubItems[9].Text = signer;
+                // Only the signature status and signer columns are updated; the target path is
+                // received but not displayed.
+                item.SubItems[SignatureColumnIndex].Text = signatureStatus;
+                item.SubItems[SignerColumnIndex].Text = signer;
                 break;
             }
         }
@@ -292,24 +292,24 @@ namespace EvteZo
                         continue;
                     }
 
-                    InstalledApplication fake = new InstalledApplication();
+                    InstalledApplication candidate = new InstalledApplication();
                     // The "Orphan|" prefix plus the full path keeps this Id apart from
                     // registry-based Ids and unique for each folder.
-                    fake.Id = "Orphan|" + child.FullName;
-                    fake.DisplayName = child.Name;
-                    fake.Publisher = empty ? "Empty folder candidate" : "Orphan candidate";
-                    fake.InstallLocation = child.FullName;
-                    fake.Source = empty ? "Program Files empty-folder scan" : "Program Files scan";
-                    fake.Type = "Orphan";
-                    fake.IsOrphanCandidate = true;
-                    fake.IsStale = true;
+                    candidate.Id = "Orphan|" + child.FullName;
+                    candidate.DisplayName = child.Name;
+                    candidate.Publisher = empty ? "Empty folder candidate" : "Orphan candidate";
+                    candidate.InstallLocation = child.FullName;
+                    candidate.Source = empty ? "Program Files empty-folder scan" : "Program Files scan";
+                    candidate.Type = "Orphan";
+                    candidate.IsOrphanCandidate = true;
+                    candidate.IsStale = true;
                     // The size estimate is capped at 1000, which bounds the cost of the scan for
                     // each folder.
-                    fake.EstimatedSize = FormatEstimatedSize(EstimateDirectorySizeKb(child.FullName, 1000));
+                    candidate.EstimatedSize = FormatEstimatedSize(EstimateDirectorySizeKb(child.FullName, 1000));
                     // Flags are built after all fields are set, because BuildFlags reads the
                     // orphan and stale markers set above.
-                    fake.Flags = BuildFlags(fake);
-                    found.Add(fake);
+                    candidate.Flags = BuildFlags(candidate);
+                    found.Add(candidate);
                 }
             }
 

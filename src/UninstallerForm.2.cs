@@ -32,7 +32,7 @@ namespace EvteZo
             title.ForeColor = Color.White;
             title.Font = new Font("Segoe UI Semibold", 18f);
             title.AutoSize = true;
-            title.Location = new Point(18, StatusColumnIndex);
+            title.Location = new Point(18, 10);
             header.Controls.Add(title);
 
             Label subtitle = new Label();
@@ -241,7 +241,7 @@ namespace EvteZo
             Label typeLabel = new Label();
             typeLabel.Text = "Type:";
             typeLabel.AutoSize = true;
-            typeLabel.Padding = new Padding(StatusColumnIndex, 7, 4, 0);
+            typeLabel.Padding = new Padding(10, 7, 4, 0);
             uninstallerFilterFlow.Controls.Add(typeLabel);
 
             typeFilterComboBox = new ComboBox();
@@ -259,7 +259,7 @@ namespace EvteZo
             Label ratingLabel = new Label();
             ratingLabel.Text = "Rating:";
             ratingLabel.AutoSize = true;
-            ratingLabel.Padding = new Padding(StatusColumnIndex, 7, 4, 0);
+            ratingLabel.Padding = new Padding(10, 7, 4, 0);
             uninstallerFilterFlow.Controls.Add(ratingLabel);
 
             ratingFilterComboBox = new ComboBox();
@@ -340,7 +340,7 @@ namespace EvteZo
             Label leftoverConfidenceLabel = new Label();
             leftoverConfidenceLabel.Text = "Leftovers:";
             leftoverConfidenceLabel.AutoSize = true;
-            leftoverConfidenceLabel.Padding = new Padding(StatusColumnIndex, 7, 4, 0);
+            leftoverConfidenceLabel.Padding = new Padding(10, 7, 4, 0);
             uninstallerFilterFlow.Controls.Add(leftoverConfidenceLabel);
 
             leftoverConfidenceComboBox = new ComboBox();
@@ -416,7 +416,7 @@ namespace EvteZo
             statusLabel = new Label();
             statusLabel.Dock = DockStyle.Fill;
             statusLabel.TextAlign = ContentAlignment.MiddleLeft;
-            statusLabel.Padding = new Padding(StatusColumnIndex, 0, 0, 0);
+            statusLabel.Padding = new Padding(10, 0, 0, 0);
             status.Controls.Add(statusLabel, 0, 0);
 
             progressBar = new ProgressBar();
