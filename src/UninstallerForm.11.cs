@@ -149,7 +149,7 @@ namespace EvteZo
             sb.AppendLine("title EvteZo uninstall script");
             sb.AppendLine("echo EvteZo uninstall script");
             // The "s" format gives a sortable, culture-independent timestamp, and escaping keeps
-            // characters such as ":" or ")" from breaking the echo.
+            // characters such as ")" from breaking the echo.
             sb.AppendLine("echo Generated: " + EscapeBatchText(DateTime.Now.ToString("s")));
             sb.AppendLine("echo Mode: " + (quiet ? "quiet uninstall" : "normal uninstall"));
             sb.AppendLine("echo Close running apps first: " + (closeRunningBeforeUninstall ? "on" : "off"));
@@ -331,8 +331,8 @@ namespace EvteZo
             if (app == null) return string.Empty;
             // The directory of the portable executable or of the DisplayIcon target is used only
             // when InstallLocation is empty, since FirstNonEmpty prefers the earlier argument.
-            string executablePath = SafeGetDirectoryName(FirstNonEmpty(app.PortableExecutablePath, ExtractExecutablePath(app.DisplayIcon), string.Empty));
-            string root = NormalizeDirectoryPath(FirstNonEmpty(app.InstallLocation, executablePath, string.Empty));
+            string executableDirectory = SafeGetDirectoryName(FirstNonEmpty(app.PortableExecutablePath, ExtractExecutablePath(app.DisplayIcon), string.Empty));
+            string root = NormalizeDirectoryPath(FirstNonEmpty(app.InstallLocation, executableDirectory, string.Empty));
             // With no known install root there is no safe prefix to match processes against, so no
             // close step is emitted rather than matching every process.
             if (string.IsNullOrWhiteSpace(root)) return string.Empty;

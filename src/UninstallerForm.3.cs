@@ -282,7 +282,7 @@ namespace EvteZo
 
         public void SmokeValidateInventorySnapshots()
         {
-            string root = Path.Combine(Path.GetTempPath(), "solbevia-snapshot-smoke-" + Guid.NewGuid().ToString("N") + ".tsv");
+            string snapshotPath = Path.Combine(Path.GetTempPath(), "solbevia-snapshot-smoke-" + Guid.NewGuid().ToString("N") + ".tsv");
             try
             {
                 InstalledApplication baselineApp = new InstalledApplication();
@@ -307,8 +307,8 @@ namespace EvteZo
 
                 // The baseline is written to disk and read back, so the comparison exercises the
                 // snapshot file format round trip rather than in-memory entries.
-                WriteInventorySnapshot(root, new List<InstalledApplication>(new InstalledApplication[] { baselineApp, removedApp }));
-                Dictionary<string, InventorySnapshotEntry> baseline = ReadInventorySnapshot(root);
+                WriteInventorySnapshot(snapshotPath, new List<InstalledApplication>(new InstalledApplication[] { baselineApp, removedApp }));
+                Dictionary<string, InventorySnapshotEntry> baseline = ReadInventorySnapshot(snapshotPath);
 
                 // This entry has the same Id as the baseline tool with only the version changed.
                 // It must count as changed, not as one removal plus one addition, and the report
@@ -353,7 +353,7 @@ namespace EvteZo
             {
                 try
                 {
-                    if (File.Exists(root)) File.Delete(root);
+                    if (File.Exists(snapshotPath)) File.Delete(snapshotPath);
                 }
                 catch
                 {

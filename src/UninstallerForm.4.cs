@@ -226,8 +226,8 @@ namespace EvteZo {
             string exePath = Path.Combine(tempRoot, "HunterSmoke.exe");
             try {
                 Directory.CreateDirectory(tempRoot);
-                // Only the two-byte "MZ" header is written. The file only needs to exist with an
-                // executable-like start.
+                // Only a four-byte stub starting with the "MZ" signature is written. The file only
+                // needs to exist with an executable-like start.
                 File.WriteAllBytes(exePath, new byte[] { 0x4D, 0x5A, 0x00, 0x00 });
 
                 InstalledApplication pathApp = new InstalledApplication();
@@ -359,21 +359,21 @@ namespace EvteZo {
             // clamped to 360..860. For example, available 1200 gives min(860, max(360, 780)) =
             // 780.
             int desiredList = Math.Min(860, Math.Max(360, available - 420));
-            // The controls panel gets the remainder, clamped to 220..300. With available 1200 and
+            // The details panel gets the remainder, clamped to 220..300. With available 1200 and
             // a 780 list, min(300, max(220, 420)) = 300.
-            int desiredControls = Math.Min(300, Math.Max(220, available - desiredList));
-            // The clamps can ask for more than fits on narrow widths. The controls minimum then
+            int desiredDetails = Math.Min(300, Math.Max(220, available - desiredList));
+            // The clamps can ask for more than fits on narrow widths. The details minimum then
             // shrinks to whatever is left, but never below 25.
-            if (desiredList + desiredControls > available) {
-                desiredControls = Math.Max(25, available - desiredList);
+            if (desiredList + desiredDetails > available) {
+                desiredDetails = Math.Max(25, available - desiredList);
             }
 
-            // The preferred controls width is a quarter of the splitter, clamped to 320..440. It
+            // The preferred details width is a quarter of the splitter, clamped to 320..440. It
             // is converted into a distance from the left edge on the next line.
-            int desiredDistance = Math.Min(440, Math.Max(320, uninstallerSplit.Width / 4));
-            int distance = uninstallerSplit.Width - desiredDistance - uninstallerSplit.SplitterWidth;
+            int preferredDetailsWidth = Math.Min(440, Math.Max(320, uninstallerSplit.Width / 4));
+            int distance = uninstallerSplit.Width - preferredDetailsWidth - uninstallerSplit.SplitterWidth;
             int minDistance = desiredList;
-            int maxDistance = available - desiredControls;
+            int maxDistance = available - desiredDetails;
             // If the two minimums cannot both be met, the splitter is left untouched. Setting
             // SplitterDistance or a min size outside the valid range would throw.
             if (maxDistance < minDistance) {
@@ -395,8 +395,8 @@ namespace EvteZo {
             if (uninstallerSplit.Panel1MinSize != desiredList) {
                 uninstallerSplit.Panel1MinSize = desiredList;
             }
-            if (uninstallerSplit.Panel2MinSize != desiredControls) {
-                uninstallerSplit.Panel2MinSize = desiredControls;
+            if (uninstallerSplit.Panel2MinSize != desiredDetails) {
+                uninstallerSplit.Panel2MinSize = desiredDetails;
             }
         }
 

@@ -246,7 +246,7 @@ namespace EvteZo
         private static bool LooksLikeWindowsCoreService(string name, string displayName, string pathName)
         {
             string serviceName = name ?? string.Empty;
-            string service = displayName ?? string.Empty;
+            string serviceDisplayName = displayName ?? string.Empty;
             // Environment variables are expanded and surrounding quotes trimmed before the prefix
             // test. A quoted path with arguments after it still starts with the Windows folder
             // once the leading quote is gone.
@@ -271,8 +271,8 @@ namespace EvteZo
 
             // Any service whose display name contains "Windows" or "Microsoft" is treated as core,
             // including third-party services whose names use those words.
-            return service.IndexOf("Windows", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                   service.IndexOf("Microsoft", StringComparison.OrdinalIgnoreCase) >= 0;
+            return serviceDisplayName.IndexOf("Windows", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                   serviceDisplayName.IndexOf("Microsoft", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         private static void AddWindowsFeatures(List<InstalledApplication> apps, HashSet<string> ids)

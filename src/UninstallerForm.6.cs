@@ -175,10 +175,10 @@ namespace EvteZo
                 return "Python " + key.Substring("python.python.".Length);
             }
 
-            string value2;
+            string friendlyName;
             // An unknown name gives an empty string, never null, so callers can test for length
             // zero.
-            return knownNames.TryGetValue(key, out value2) ? value2 : string.Empty;
+            return knownNames.TryGetValue(key, out friendlyName) ? friendlyName : string.Empty;
         }
 
         private static string NormalizeKnownNameKey(string value)
@@ -199,7 +199,6 @@ namespace EvteZo
             // Splits camelCase where a lowercase letter or digit is followed by an uppercase
             // letter; runs of capitals such as "XML" stay together.
             text = Regex.Replace(text, "([a-z0-9])([A-Z])", "$1 $2");
-            text = Regex.Replace(text, @"\bUWP\b", "UWP");
             text = Regex.Replace(text, @"\s{2,}", " ").Trim();
 
             // If stripping and cleanup leave nothing, the raw input is shown instead of an empty

@@ -364,7 +364,7 @@ namespace EvteZo
         }
 
         /// <summary>
-        /// Example: key "Msi:ABC" with count 3 gives "Shared Msi (3)". A key without a colon before
+        /// Example: key "Msi:ABC" with count 3 gives "Shared Msi (3)". A key with no colon after
         /// its first character uses "Shared" as the prefix.
         /// </summary>
         private static string BuildCollisionLabel(string collisionKey, int collisionCount)
@@ -1008,16 +1008,16 @@ namespace EvteZo
             string folder = GetUninstallerLogDirectory();
             Directory.CreateDirectory(folder);
             string stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
-            string txtPath = Path.Combine(folder, "uninstall-run-" + stamp);
-            string txt = txtPath + ".txt";
-            string jsonPath = txtPath + ".json";
-            File.WriteAllLines(txt, lines.ToArray(), new UTF8Encoding(false));
+            string basePath = Path.Combine(folder, "uninstall-run-" + stamp);
+            string txtPath = basePath + ".txt";
+            string jsonPath = basePath + ".json";
+            File.WriteAllLines(txtPath, lines.ToArray(), new UTF8Encoding(false));
             if (!string.IsNullOrWhiteSpace(json))
             {
                 File.WriteAllText(jsonPath, json, new UTF8Encoding(false));
             }
 
-            return txt;
+            return txtPath;
         }
     }
 }
