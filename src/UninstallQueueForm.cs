@@ -648,7 +648,6 @@ namespace EvteZo
                     // means the command returned without throwing, not that the program was
                     // removed.
                     owner.ExecuteQueuedUninstall(entry.App, quiet);
-                    hasPostHookWarning = false;
                     if (!String.IsNullOrWhiteSpace(postUninstallCommand))
                     {
                         try
@@ -679,7 +678,7 @@ namespace EvteZo
 
                 // Progress is the share of targets handled, cancelled ones included. For example,
                 // 3 of 8 gives 37, because (int) drops the fraction.
-                int progress = (int)Math.Min(100.0, ((double)(i + 1) / (double)targets.Count) * 100.0);
+                int progress = (int)Math.Min(100.0, ((double)(i + 1) / targets.Count) * 100.0);
                 SetQueueProgress(progress);
             }
         }
@@ -911,7 +910,7 @@ namespace EvteZo
         {
             string clean = (value ?? String.Empty).Replace("\r", " ").Replace("\n", " ").Trim();
             clean = Regex.Replace(clean, @"\s{2,}", " ");
-            return clean.Length == 0 ? String.Empty : clean;
+            return clean;
         }
 
         private static string SafeAppName(InstalledApplication app)

@@ -140,14 +140,12 @@ namespace EvteZo {
                     }
                 };
                 openButton.Click += delegate {
-                    HunterWindowCandidate candidate = GetSelectedHunterCandidate(hunterList);
-                    if (!OpenHunterCandidateLocation(candidate)) {
+                    if (!OpenHunterCandidateLocation(GetSelectedHunterCandidate(hunterList))) {
                         MessageBox.Show(dialog, "This window did not expose an existing executable or install folder.", "No path", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }
                 };
                 searchButton.Click += delegate {
-                    HunterWindowCandidate candidate = GetSelectedHunterCandidate(hunterList);
-                    SearchHunterCandidateOnWeb(candidate);
+                    SearchHunterCandidateOnWeb(GetSelectedHunterCandidate(hunterList));
                 };
 
                 // The list is filled before ShowDialog, so the dialog opens already populated. The

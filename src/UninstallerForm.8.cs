@@ -177,7 +177,7 @@ namespace EvteZo
 
         /// <summary>
         /// Lane names are counted without regard to case and listed in key order, for example
-        /// "Normal 2, Unclassified 1". A null or empty list gives "none".
+        /// "Standard 2, Unclassified 1". A null or empty list gives "none".
         /// </summary>
         internal string BuildQueueLaneSummary(List<UninstallQueueEntry> entries)
         {
