@@ -38,8 +38,6 @@ namespace EvteZo
             knownNames["windowsnotepad"] = "Notepad";
             knownNames["microsoft.paint"] = "Paint";
             knownNames["mspaint"] = "Paint";
-            knownNames["microsoftwindows.client.webexperience"] = "Windows Web Experience Pack";
-            knownNames["microsoft.vclibs.140.00.uwpdesktop"] = "Microsoft Visual C++ UWP Desktop Runtime";
             knownNames["microsoft.mspaint"] = "Paint";
             knownNames["microsoft.windows.photos"] = "Photos";
             knownNames["windows.photos"] = "Photos";
@@ -94,9 +92,6 @@ namespace EvteZo
             knownNames["microsoft.windows.client.fileexp"] = "File Explorer";
             knownNames["microsoft.windowsmediaplayer"] = "Windows Media Player";
             knownNames["windowsmediaplayer"] = "Windows Media Player";
-            // Same key and value as the earlier camera entry; a dictionary indexer overwrites, so
-            // the repeat changes nothing.
-            knownNames["microsoft.windowscamera"] = "Camera";
             knownNames["microsoft.windowssoundrecorder"] = "Sound Recorder";
             knownNames["windowssoundrecorder"] = "Sound Recorder";
             knownNames["microsoft.soundrecorder"] = "Sound Recorder";
